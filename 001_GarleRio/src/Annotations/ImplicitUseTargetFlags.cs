@@ -1,0 +1,14 @@
+using System;
+
+namespace GarleRio.Annotations
+{
+    [Flags]
+    public enum ImplicitUseTargetFlags
+    {
+        Default = Itself,
+        Itself = 1,
+        Members = 2,
+        WithInheritors = 4,
+        WithMembers = Itself | Members
+    }
+}

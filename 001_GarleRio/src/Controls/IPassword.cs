@@ -1,0 +1,7 @@
+namespace GarleRio.Controls
+{
+    public interface IPassword
+    {
+        string Password { get; set; }
+    }
+}

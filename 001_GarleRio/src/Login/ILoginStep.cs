@@ -1,0 +1,7 @@
+namespace GarleRio.Login
+{
+    public interface ILoginStep
+    {
+        bool CanGoNext();
+    }
+}

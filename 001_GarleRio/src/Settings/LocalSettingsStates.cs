@@ -1,0 +1,9 @@
+namespace GarleRio.Settings
+{
+    public enum LocalSettingsStates
+    {
+        Unknown,
+        SaveRequired,
+        Current
+    }
+}

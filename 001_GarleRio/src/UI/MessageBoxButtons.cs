@@ -1,0 +1,11 @@
+namespace GarleRio.UI
+{
+    public enum MessageBoxButtons
+    {
+        OK,
+        OKCancel,
+        YesNo,
+        YesNoCancel,
+        AbortRetryIgnore
+    }
+}

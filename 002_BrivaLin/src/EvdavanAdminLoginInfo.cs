@@ -1,0 +1,16 @@
+using System.Runtime.Serialization;
+
+namespace BrivaLin
+{
+    [DataContract]
+    public class EvdavanAdminLoginInfo
+    {
+        [DataMember] public string UserName;
+        [DataMember] public string EvdavanServer;
+        [DataMember] public int ServerKeyId;
+        [DataMember] public string DeviceToken;
+        [DataMember] public byte[] DevicePrivateKey;
+        [DataMember] public string ResumptionCode;
+        [DataMember] public int McEnterpriseId;
+    }
+}

@@ -1,0 +1,44 @@
+/*
+ * Defines the messages the service pushes to a connected console, and the flags telling it which
+ * views to reload.
+ */
+using System;
+using System.ServiceModel;
+
+namespace BrivaLin
+{
+    [Flags]
+    public enum RefreshType
+    {
+        NONE = 0,
+        ADINFO = 1,
+        KEEPERINFO = 2,
+        POLLING = 4,
+        SETTINGS = 8,
+        BRGSETTINGS = 16,
+        NOTIFICATION = 32,
+        /// <summary>
+        /// 255 sets all eight low bits, covering every defined flag plus two unassigned ones.
+        /// </summary>
+        ALL = 255,
+    }
+
+    public interface IKeeperServiceCallback
+    {
+        [OperationContract]
+        void HeartBeat();
+
+        [OperationContract]
+        void LogMessage(SeverityLevel severity, string message);
+
+        [OperationContract]
+        void Shutdown(int seconds, string reason);
+
+        [OperationContract]
+        [ServiceKnownType(typeof(Notification))]
+        void Refresh(RefreshType mode, object dataObject, string message);
+
+        [OperationContract]
+        void ServiceError(ServiceErrorType type);
+    }
+}

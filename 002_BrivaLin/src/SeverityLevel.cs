@@ -1,0 +1,13 @@
+/*
+ * Severity levels for log messages, rising from INFO at zero.
+ */
+namespace BrivaLin
+{
+    public enum SeverityLevel
+    {
+        INFO = 0,
+        WARNING,
+        ERROR,
+        CRITICAL
+    }
+}

@@ -1,0 +1,332 @@
+using System;
+using System.Collections.Generic;
+using System.ComponentModel;
+using System.Configuration.Install;
+using System.Data.SQLite;
+using System.Diagnostics;
+using System.Linq;
+using System.Net;
+using System.Security.Cryptography;
+using System.ServiceProcess;
+using System.Threading;
+using System.Threading.Tasks;
+using BrivaLin;
+using BrivaLin.Api;
+using BrivaLin.Data;
+using ZenviFen.DataAccess;
+using ZenviFen.KeeperApi;
+using KeeperDirectoryServices.DataAccess;
+using KeeperSecurity.Authentication;
+using KeeperSecurity.Authentication.Sync;
+using KeeperSecurity.Configuration;
+using KeeperSecurity.Enterprise;
+
+namespace ZenviFen
+{
+    public partial class JalbeVex: ServiceBase, IKeeperServiceV1
+    {
+        internal struct RoleMembership : IComparer<RoleMembership>
+        {
+            public RoleMembership(long roleId, long userId)
+            {
+                RoleId = roleId;
+                UserId = userId;
+            }
+
+            public long RoleId { get; }
+            public long UserId { get; }
+
+            public int Compare(RoleMembership x, RoleMembership y)
+            {
+                var cmp = x.RoleId.CompareTo(y.RoleId);
+                if (cmp == 0)
+                {
+                    cmp = x.UserId.CompareTo(y.UserId);
+                }
+
+                return cmp;
+            }
+        }
+		internal struct TeamMembership : IComparer<TeamMembership>
+        {
+            public TeamMembership(string teamUid, long userId)
+            {
+                TeamUid = teamUid;
+                UserId = userId;
+            }
+
+            public string TeamUid { get; }
+            public long UserId { get; }
+
+            public int Compare(TeamMembership x, TeamMembership y)
+            {
+                var cmp = string.CompareOrdinal(x.TeamUid, y.TeamUid);
+                if (cmp == 0)
+                {
+                    cmp = x.UserId.CompareTo(y.UserId);
+                }
+
+                return cmp;
+            }
+        }
+        internal async Task<IEnumerable<long>> SyncDeleteUsers(IEnumerable<KSUser> ad, bool lockActiveUsers, BridgeEndpoint bridgeEndpoint)
+        {
+            var keeperUsers = new Dictionary<long, KeeperUser>();
+            foreach (var ku in bridgeEndpoint.Users)
+            {
+                keeperUsers[ku.EnterpriseUserId] = ku;
+            }
+
+			// find users removed
+            ISet<long> userIds = new HashSet<long>();
+            userIds.UnionWith(keeperUsers.Keys);
+            userIds.ExceptWith(ad.Where(x => x.KSID > 0).Select(x => x.KSID));
+            if (userIds.Count == 0)
+            {
+                return Enumerable.Empty<long>();
+            }
+
+			// add commands
+            var lockedUsers = new HashSet<long>();
+            var commands = new List<IExecuteSubCommand>();
+            foreach (var userId in userIds)
+            {
+                if (!keeperUsers.TryGetValue(userId, out var user)) continue;
+                if (user.Status == "active")
+                {
+                    if (!lockActiveUsers) continue;
+                    if(user.Lock != 0) continue;
+                    commands.Add(new EnterpriseUserLockCommand
+                    {
+                        Command = "enterprise_user_lock",
+                        EnterpriseUserId = user.EnterpriseUserId,
+                        Lock = "locked",
+                    });
+					// move the locked user to the bridge node
+                    if (user.NodeId != bridgeEndpoint.NodeId)
+                    {
+                        commands.Add(new EnterpriseUserAddUpdateCommand
+                        {
+                            Command = "enterprise_user_update",
+                            EnterpriseUserId = user.EnterpriseUserId,
+                            NodeId = bridgeEndpoint.NodeId,
+                            EncryptedData = user.EncryptedData,
+                            KeyType = user.KeyType,
+                            EnterpriseUserUsername = user.Username,
+                        });
+                    }
+                    lockedUsers.Add(user.EnterpriseUserId);
+                }
+                else
+                {
+					// invited user: delete account
+                    commands.Add(new EnterpriseUserLockCommand
+                    {
+                        Command = "enterprise_user_lock",
+                        EnterpriseUserId = user.EnterpriseUserId,
+                        Lock = "locked",
+                        DeleteIfPending = true,
+                    });
+                    lockedUsers.Add(user.EnterpriseUserId);
+                }
+            }
+
+            if (commands.Count == 0)
+            {
+                return Enumerable.Empty<long>();
+            }
+
+            if (lockedUsers.Count > 0)
+            {
+                WriteLog($"{lockedUsers.Count} User(s) to Delete/Lock.", string.Empty, EventLogEntryType.Information, true);
+            }
+
+			// execute commands
+			var rs = await EncCommands.ExecuteCommand(commands, bridgeEndpoint.Auth, ReportExecuteProgress);
+			if (!rs.IsSuccess)
+			{
+				WriteLog("User Delete Failed (" + rs.resultCode + "): " + rs.message, "ad_query_failure", EventLogEntryType.Error);
+				return lockedUsers;
+			}
+
+			// check results
+			for (var i = 0; i < rs.Results.Count; i++)
+			{
+				if (rs.Results[i].IsSuccess) continue;
+				var cmd = commands[i];
+				if (cmd is EnterpriseUserCommand cten && keeperUsers.TryGetValue(cten.EnterpriseUserId, out var user))
+				{
+					lockedUsers.Remove(cten.EnterpriseUserId);
+					WriteLog("Keeper User \"" + user.Username + "\" Lock Error (" + rs.Results[i].resultCode + "): " + rs.Results[i].message + ".", "", EventLogEntryType.Warning);
+				}
+			}
+			return lockedUsers;
+		}
+
+        internal async Task SyncNodes(IEnumerable<TreeNode> tn, BridgeEndpoint bridgeEndpoint)
+        {
+            var keeperNodes = new Dictionary<long, KeeperNode>();
+            foreach (var node in bridgeEndpoint.Nodes)
+            {
+                keeperNodes[node.NodeId] = node;
+            }
+
+            var nodesToUpdate = 0;
+            var nodesToAdd = 0;
+            var commands = new List<IExecuteSubCommand>();
+            var nodesToRearrange = new List<NodeAddUpdateCommand>();
+
+            async Task CompareNodes(TreeNode node, long parentKSID)
+            {
+                string command = null;
+                var rearrange = false;
+                if (node.KSID > 0)
+                {
+                    if (keeperNodes.TryGetValue(node.KSID, out var keeperNode))
+                    {
+                        if (node.KSID != keeperNode.NodeId
+                          || parentKSID != keeperNode.ParentId
+                          || string.Compare(node.Name, keeperNode.DisplayName) != 0)
+                        {
+                            nodesToUpdate++;
+                            command = "node_update";
+                            node.EncryptedData = keeperNode.EncryptedData;
+                        }
+                        rearrange = parentKSID != keeperNode.ParentId;
+                    }
+                    else
+                    {
+                        WriteLog($"Node \"{node.DNPath}\" is ignored.", "", EventLogEntryType.Warning, false);
+                    }
+                }
+                else
+                {
+                    nodesToAdd++;
+                    command = "node_add";
+                    var enterpriseId = await GetEnterpriseId(bridgeEndpoint);
+                    node.KSID = enterpriseId;
+                }
+
+                if (!string.IsNullOrEmpty(command))
+                {
+                    node.GetObjectEncryptedData(bridgeEndpoint.TreeKey);
+                    var nodeCommand = new NodeAddUpdateCommand
+                    {
+                        Command = command,
+                        NodeId = node.KSID,
+                        ParentId = rearrange ? bridgeEndpoint.NodeId : parentKSID,
+                        EncryptedData = node.EncryptedData,
+                    };
+                    commands.Add(nodeCommand);
+                    if (rearrange)
+                    {
+                        nodesToRearrange.Add(new NodeAddUpdateCommand
+                        {
+                            Command = "node_update",
+                            NodeId = node.KSID,
+                            ParentId = parentKSID,
+                            EncryptedData = node.EncryptedData,
+                        });
+                    }
+                }
+
+                if (node.Children != null)
+                {
+                    foreach (var child in node.Children)
+                    {
+                        await CompareNodes(child, node.KSID);
+                    }
+                }
+            }
+
+            await CompareNodes(tn.First(), bridgeEndpoint.NodeId);
+
+        }
+
+        internal async Task<AuthCommon> CreateAuth()
+        {
+            var loginInfo = StorageManager.GetAdminLoginInfo(DbConnection, out var deviceToken);
+
+            if (loginInfo == null)
+            {
+                throw new Exception("Bridge is not registered.");
+            }
+
+            var storage = loginInfo.ToConfigurationStorage();
+            var auth = new AuthSync(storage)
+            {
+                ResumeSession = true,
+            };
+            auth.Endpoint.ClientVersion = ApiCommands.GetClientVersion();
+            auth.Endpoint.DeviceName = "Enterprise Bridge";
+            var retrieved = StorageManager.GetProxyCredentials(DbConnection, out var proxyUrl, out var proxyUsername, out var proxyPassword, out deviceToken);
+            if (retrieved)
+            {
+                if (!string.IsNullOrEmpty(proxyUrl))
+                {
+                    var uri = new Uri(proxyUrl);
+                    auth.Endpoint.WebProxy = uri.GetWebProxyForCredentials(new[] { "Basic", "Digest" }, 
+                        proxyUsername, proxyPassword);
+                }
+            }
+
+            try
+            {
+                await auth.Login(loginInfo.UserName);
+                if (auth.Step.State != AuthState.Connected)
+                {
+                    auth.Dispose();
+                    throw new KeeperCanceled();
+                }
+            }
+            finally
+            {
+                var bConfig = storage.Get();
+                var user = bConfig.Users.Get(loginInfo.UserName);
+                if (user != null)
+                {
+                    if (!string.IsNullOrEmpty(user.LastDevice?.DeviceToken))
+                    {
+                        var devc = bConfig.Devices.Get(user.LastDevice.DeviceToken);
+                        var dsc = devc?.ServerInfo.Get(auth.Endpoint.Server);
+                        if (! string.IsNullOrEmpty(dsc?.CloneCode))
+                        {
+                            var serverId = auth.Endpoint.ServerKeyId;
+                            if (dsc.CloneCode != loginInfo.ResumptionCode)
+                            {
+                                StorageManager.UpdateResumptionCode(dsc.CloneCode, serverId, DbConnection, out deviceToken);
+                            }
+                        }
+                    }
+                }
+            }
+
+            auth.PushNotifications?.Dispose();
+            auth.SetPushNotifications(null);
+            if (loginInfo.McEnterpriseId > 0)
+            {
+                var mcData = new ManagedCompanyData();
+                var enterpriseLoader = new EnterpriseLoader(auth, mcData);
+                await enterpriseLoader.Load();
+                
+                EnterpriseManagedCompany mc = null;
+                if (mcData.ManagedCompanies != null)
+                {
+                    mc = mcData.ManagedCompanies.FirstOrDefault(x => x.EnterpriseId == loginInfo.McEnterpriseId);
+                }
+
+                if (mc == null)
+                {
+                    throw new Exception($"Managed company {loginInfo.McEnterpriseId} not found.");
+                }
+
+                var mcLogin = new ManagedCompanyAuth();
+                await mcLogin.LoginToManagedCompany(enterpriseLoader, loginInfo.McEnterpriseId);
+                auth.Dispose();
+                return mcLogin;
+            }
+            
+            return auth;
+        }
+	}
+}

@@ -1,0 +1,7 @@
+namespace ZenviFen.KeeperApi
+{
+    public interface IExecuteSubCommand
+    {
+        string Command { get; }
+    }
+}
