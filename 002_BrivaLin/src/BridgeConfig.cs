@@ -24,7 +24,7 @@ namespace BrivaLin
             var filePath = Path.Combine(Settings.BridgeDataFolder, EvdavanConfigFile);
             if (File.Exists(filePath)) {
                 var data= File.ReadAllText(filePath);
-                return Encoding.UTF8.GetBytes(data).ParseEvdavanJsonData<BridgeConfig>();
+                return Encoding.UTF8.GetBytes(data).ParseKeeperJsonData<BridgeConfig>();
             }
             return null;
         }

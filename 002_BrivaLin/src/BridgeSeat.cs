@@ -13,7 +13,7 @@ namespace BrivaLin
             this.NodeName = string.Empty;
             this.EnterpriseName = "Unregistered";
             this.AdminAccountName = string.Empty;
-            this.EvdavanHost = string.Empty;
+            this.KeeperHost = string.Empty;
         }
 
         [DataMember(Name = "bridge_id", EmitDefaultValue = false)]
@@ -31,6 +31,6 @@ namespace BrivaLin
         public string EnterpriseName { get; set; }
         public string AdminAccountName { get; set; }
         public string NodeName { get; set; }
-        public string EvdavanHost { get; set; }
+        public string KeeperHost { get; set; }
     }
 }

@@ -11,7 +11,7 @@ namespace BrivaLin
         [DataMember] public string EnterpriseName;
         [DataMember] public string AdminAccountName;
         [DataMember] public string NodeName;
-        [DataMember] public string EvdavanHost;
+        [DataMember] public string KeeperHost;
 
         public EntBridgeSeat()
         {
@@ -21,7 +21,7 @@ namespace BrivaLin
             this.EnterpriseName = "Unregistered";
             this.AdminAccountName = string.Empty;
             this.NodeName = string.Empty;
-            this.EvdavanHost = string.Empty;
+            this.KeeperHost = string.Empty;
         }
     }
 

@@ -3,10 +3,10 @@ using System.Runtime.Serialization;
 namespace BrivaLin
 {
     [DataContract]
-    public class EvdavanAdminLoginInfo
+    public class KeeperAdminLoginInfo
     {
         [DataMember] public string UserName;
-        [DataMember] public string EvdavanServer;
+        [DataMember] public string KeeperServer;
         [DataMember] public int ServerKeyId;
         [DataMember] public string DeviceToken;
         [DataMember] public byte[] DevicePrivateKey;

@@ -22,7 +22,14 @@ namespace BrivaLin
         /// </summary>
         _Unused_KEEPERLOGIN = 0x02,
         ADOFFLINE = 0x04,
-        KEEPEROFFLINE = 0x08
+        KEEPEROFFLINE = 0x08,
+        NoError = NONE,
+        ADUnauthorized = ADLOGIN,
+        ADOffline = ADOFFLINE,
+        KeeperOffline = KEEPEROFFLINE,
+        Login = ADLOGIN,
+        Directory = ADOFFLINE,
+        Keeper = KEEPEROFFLINE,
     }
 
     public enum SuppressSslCertificate
@@ -44,6 +51,15 @@ namespace BrivaLin
         upgrade = 1,
         general = 2,
         license = 3,
+        NewUserImport = 4,
+        team_approval = team,
+        APPROVAL = team,
+        PotentialTeamImport = team,
+        Upgrade = upgrade,
+        UpgradeAvailable = upgrade,
+        General = general,
+        Success = general,
+        License = license,
     }
 
     [ServiceContract(CallbackContract = typeof(IKeeperServiceCallback))]

@@ -21,6 +21,15 @@ namespace BrivaLin
         /// 255 sets all eight low bits, covering every defined flag plus two unassigned ones.
         /// </summary>
         ALL = 255,
+        Polling = POLLING,
+        PollingStatus = POLLING,
+        Execute = POLLING,
+        REFRESH_STATUS = POLLING,
+        Notification = NOTIFICATION,
+        REFRESH_NOTIFICATIONS = NOTIFICATION,
+        Settings = SETTINGS,
+        REFRESH_TREEKEY = BRGSETTINGS,
+        UnRegistered = BRGSETTINGS,
     }
 
     public interface IKeeperServiceCallback

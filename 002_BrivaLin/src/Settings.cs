@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using BrivaLin.Api;
-using EvdavanSecurity.Configuration;
+using KeeperSecurity.Configuration;
 
 namespace BrivaLin {
     public static class Settings
@@ -30,15 +30,15 @@ namespace BrivaLin {
 
         public const string ResetSettingsFileName = @"settings.reset";
 
-        public static IConfigurationStorage ToConfigurationStorage(this EvdavanAdminLoginInfo info)
+        public static IConfigurationStorage ToConfigurationStorage(this KeeperAdminLoginInfo info)
         {
             IConfigurationStorage storage = new InMemoryConfigurationStorage();
-            IEvdavanConfiguration configuration = new EvdavanConfiguration
+            IKeeperConfiguration configuration = new KeeperConfiguration
             {
                 LastLogin = info.UserName,
-                LastServer = info.EvdavanServer
+                LastServer = info.KeeperServer
             };
-            var server = new ServerConfiguration(info.EvdavanServer)
+            var server = new ServerConfiguration(info.KeeperServer)
             {
                 ServerKeyId = info.ServerKeyId
             };
@@ -48,7 +48,7 @@ namespace BrivaLin {
                 DeviceKey = info.DevicePrivateKey
             };
 
-            var serverInfo = new DeviceServerConfiguration(info.EvdavanServer)
+            var serverInfo = new DeviceServerConfiguration(info.KeeperServer)
             {
                 CloneCode = info.ResumptionCode
             };
@@ -56,7 +56,7 @@ namespace BrivaLin {
             configuration.Devices.Put(device);
             var userConfiguration = new UserConfiguration(info.UserName)
             {
-                Server = info.EvdavanServer,
+                Server = info.KeeperServer,
                 LastDevice = new UserDeviceConfiguration(info.DeviceToken)
             };
             
@@ -66,10 +66,10 @@ namespace BrivaLin {
             return storage;
         }
 
-        public static EvdavanAdminLoginInfo ToAdminLoginInfo(this IConfigurationStorage storage)
+        public static KeeperAdminLoginInfo ToAdminLoginInfo(this IConfigurationStorage storage)
         {
             var configuration = storage.Get();
-            var info = new EvdavanAdminLoginInfo
+            var info = new KeeperAdminLoginInfo
             {
                 UserName = configuration.LastLogin
             };
@@ -97,7 +97,7 @@ namespace BrivaLin {
                 var serverConf = configuration.Servers.Get(server);
                 if (serverConf != null)
                 {
-                    info.EvdavanServer = serverConf.Server;
+                    info.KeeperServer = serverConf.Server;
                     info.ServerKeyId = serverConf.ServerKeyId;
                 }
             }

@@ -8,6 +8,12 @@ namespace BrivaLin
         INFO = 0,
         WARNING,
         ERROR,
-        CRITICAL
+        CRITICAL,
+        Debug,
+        Info = INFO,
+        Information = INFO,
+        Warning = WARNING,
+        Error = ERROR,
+        Critical = CRITICAL,
     }
 }

@@ -5,7 +5,7 @@ using GarleRio.Setup.BridgeSetup;
 using GarleRio.UI;
 using BrivaLin.Api;
 using BrivaLin.Data;
-using BrivaLin.Data.KPLib;
+using static BrivaLin.Data.KPLib;
 using KeeperSecurity.Authentication;
 using KeeperSecurity.Authentication.Sync;
 using KeeperSecurity.Configuration;

@@ -8,7 +8,7 @@ using System.Windows.Shapes;
 using BrivaLin;
 using BrivaLin.Api;
 using BrivaLin.Data;
-using BrivaLin.Data.KPLib;
+using static BrivaLin.Data.KPLib;
 
 namespace GarleRio.Login
 {

@@ -13,7 +13,7 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using BrivaLin;
 using BrivaLin.Data;
-using BrivaLin.Data.KPLib;
+using static BrivaLin.Data.KPLib;
 using BrivaLin.Translations;
 using System.Windows.Media.Imaging;
 

@@ -38,7 +38,7 @@ namespace BrivaLin.Api
         /// Null input gives null rather than an exception. Malformed or empty JSON throws from
         /// ReadObject, so callers rely on their own catch blocks.
         /// </summary>
-        public static T ParseKeeperJsonData<T>(byte[] data) where T : class
+        public static T ParseKeeperJsonData<T>(this byte[] data) where T : class
         {
             if (data == null) return null;
             using var stream = new MemoryStream(data);

@@ -30,6 +30,12 @@ namespace BrivaLin.Data
             Info,
             Error,
             Question,
+            Progress,
+            Information = Info,
+            MT_ERROR = Error,
+            error = Error,
+            ERROR = Error,
+            Confirm = Question,
         }
         public const int ADS_UF_ACCOUNT_DISABLE = 0x0002;
 

@@ -1,4 +1,4 @@
-using KPLib;
+using static BrivaLin.Data.KPLib;
 using System;
 using System.Linq;
 

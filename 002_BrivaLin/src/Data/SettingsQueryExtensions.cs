@@ -84,7 +84,7 @@ namespace BrivaLin.Data
             };
         }
 
-        public static LdapConnection GetLdapConnection(LdapConnectionParameters connectionParameters)
+        public static LdapConnection GetLdapConnection(this LdapConnectionParameters connectionParameters)
         {
             var port = connectionParameters.Port;
             if (port == 0) {
@@ -1229,7 +1229,7 @@ namespace BrivaLin.Data
             return DNPath;
         }
 
-        public static IEnumerable<string> ParseDistinguishedName(string distinguishedName)
+        public static IEnumerable<string> ParseDistinguishedName(this string distinguishedName)
         {
             var index = 0;
             var pos = 0;

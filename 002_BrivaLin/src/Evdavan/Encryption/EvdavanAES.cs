@@ -3,7 +3,7 @@ using System.Security.Cryptography;
 
 namespace Evdavan.Encryption
 {
-    public class EvdavanAES
+    public class KeeperAES
     {
         public void Clear()
         {
@@ -17,7 +17,7 @@ namespace Evdavan.Encryption
             }
         }
 
-        public EvdavanAES(byte[] key)
+        public KeeperAES(byte[] key)
         {
             this.byteKey = key;
         }
