@@ -17,7 +17,6 @@ using System.ServiceProcess;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Timers;
-using ZenviFen.DataAccess.Maps;
 using ZenviFen.KeeperApi;
 
 namespace ZenviFen

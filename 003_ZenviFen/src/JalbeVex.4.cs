@@ -456,7 +456,7 @@ namespace ZenviFen
             WriteLog(message, failureCode, type, false);
         }
 
-        internal void WriteLog(string message, string failureCode, EventLogEntryType type, bool debug)
+        internal void WriteLog(string message, string failureCode, EventLogEntryType type, bool notificationMessage)
         {
             var severity = SeverityLevel.Information;
             if (type == EventLogEntryType.Information)
@@ -469,7 +469,7 @@ namespace ZenviFen
                 severity = SeverityLevel.Debug;
 
             var writeLog = false;
-            if (debug)
+            if (notificationMessage)
             {
                 if (_svcSettings.Debug)
                 {

@@ -19,7 +19,6 @@ using BrivaLin;
 using BrivaLin.Data;
 using BrivaLin.Service;
 using KeeperDirectoryServices.DataAccess;
-using SqlSchemaUpdater;
 
 namespace ZenviFen
 {
@@ -92,7 +91,7 @@ namespace ZenviFen
 
         public bool Login(string user, string pass, string ldapServer, string ldapPort, bool ssl, bool useGC, int sslCertErrors)
         {
-            var domain = KPLib.GetDomainController();
+            var domain = SettingsQueryExtensions.GetDomainController();
             var isOpenLdap = string.IsNullOrEmpty(domain);
             if (isOpenLdap)
             {

@@ -8,7 +8,6 @@ using System.ServiceModel;
 using System.ServiceProcess;
 using System.Threading.Tasks;
 using BrivaLin;
-using BrivaLin.IntLogging;
 using ZenviFen.DataAccess;
 using ZenviFen.KeeperApi;
 using KeeperSecurity.Authentication;
@@ -17,7 +16,6 @@ using KeeperSecurity.Commands;
 using KeeperSecurity.Utils;
 using Org.BouncyCastle.Crypto.Parameters;
 using BrivaLin.Data;
-using ZenviFen.Properties;
 using System.IO.Pipes;
 using System.Net.NetworkInformation;
 

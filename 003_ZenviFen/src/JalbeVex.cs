@@ -1,13 +1,10 @@
 using BrivaLin;
 using BrivaLin.Data;
-using BrivaLin.Enums;
 using ZenviFen.DataAccess;
 using ZenviFen.KeeperApi;
-using ZenviFen.Sync;
 using KeeperDirectoryServices.DataAccess;
-using KeeperDirectoryServices.Models;
 using KeeperSecurity.Authentication;
-using KeeperSecurity.Enterprises;
+using KeeperSecurity.Enterprise;
 using Org.BouncyCastle.Crypto.Parameters;
 using System;
 using System.Collections;
@@ -29,7 +26,6 @@ namespace ZenviFen
         private Thread _pollingThread;
         private Thread _upgradeThread;
         
-        internal volatile SQLiteConnection DbConnection;
         public const string DatabaseFileName = "ks_enterprise.sqlite";
         private bool _stopping;
         private int _comRetry = 0;
@@ -302,76 +298,72 @@ namespace ZenviFen
             int nodesToUpdate = 0;
             int nodesToAdd = 0;
             var nodesToRearrange = new List<NodeAddUpdateCommand>();
-            async Task addNode(TreeNode node, long parentNodeId)
+            async Task CompareNodes(TreeNode node, long parentKSID)
             {
-                long NodeId;
-                if (node.KSID <= 0)
+                string command = null;
+                var rearrange = false;
+                if (node.KSID > 0)
                 {
-                    NodeId = await GetEnterpriseId(bridgeEndpoint);
-                    nodesToAdd++;
+                    if (keeperNodes.TryGetValue(node.KSID, out var keeperNode))
+                    {
+                        if (node.KSID != keeperNode.NodeId
+                          || parentKSID != keeperNode.ParentId
+                          || string.Compare(node.Name, keeperNode.DisplayName) != 0)
+                        {
+                            nodesToUpdate++;
+                            command = "node_update";
+                            node.EncryptedData = keeperNode.EncryptedData;
+                        }
+                        rearrange = parentKSID != keeperNode.ParentId;
+                    }
+                    else
+                    {
+                        WriteLog($"Node \"{node.DNPath}\" is ignored.", "", EventLogEntryType.Warning, false);
+                    }
                 }
                 else
                 {
-                    NodeId = node.KSID;
+                    nodesToAdd++;
+                    command = "node_add";
+                    var enterpriseId = await GetEnterpriseId(bridgeEndpoint);
+                    node.KSID = enterpriseId;
                 }
-                if (NodeId > 0)
+
+                if (!string.IsNullOrEmpty(command))
                 {
-                    var data = new
+                    node.GetObjectEncryptedData(bridgeEndpoint.TreeKey);
+                    var nodeCommand = new NodeAddUpdateCommand
                     {
-                        displayName = node.Name,
+                        Command = command,
+                        NodeId = node.KSID,
+                        ParentId = rearrange ? bridgeEndpoint.NodeId : parentKSID,
+                        EncryptedData = node.EncryptedData,
                     };
-
-                    var encryptedData = AuthUtils.EncryptAesV2(JsonUtils.DumpJson(data), bridgeEndpoint.TreeKey);
-
-                    bool updateNode = node.NodeId != NodeId;
-                    if (!updateNode)
+                    commands.Add(nodeCommand);
+                    if (rearrange)
                     {
-                        var keeperNode = keeperNodes[NodeId];
-                        if (keeperNode.ParentId != parentNodeId)
+                        nodesToRearrange.Add(new NodeAddUpdateCommand
                         {
-                            updateNode = true;
-                        }
-                        else if (string.Compare(node.Name, keeperNode.DisplayName) != 0)
-                        {
-                            updateNode = true;
-                        }
-                        else
-                        {
-                            updateNode = node.EncryptedData != keeperNode.EncryptedData;
-                        }
+                            Command = "node_update",
+                            NodeId = node.KSID,
+                            ParentId = parentKSID,
+                            EncryptedData = node.EncryptedData,
+                        });
                     }
-                    if (updateNode)
-                    {
-                        nodesToUpdate ++;
-                    }
+                }
 
-                    var command = new NodeAddUpdateCommand
+                if (node.Children != null)
+                {
+                    foreach (var child in node.Children)
                     {
-                        Command = (node.NodeId == NodeId) ? "node_update" : "node_add",
-                        NodeId = NodeId,
-                        ParentId = parentNodeId,
-                        EncryptedData = (node.EncryptedData == encryptedData) ? null : encryptedData
-                    };
-
-                    commands.Add(command);
-                    if (parentNodeId != node.KSID)
-                    {
-                        nodesToRearrange.Add(command);
-                        updateNode = false;
-                    }
-
-                    node.NodeId = NodeId;
-                    if (updateNode)
-                    {
-                        node.ParentNodeID = parentNodeId;
-                        node.EncryptedData = encryptedData;
-                        StorageManager.StoreNodesMapping(DbConnection, new[] { node });
+                        await CompareNodes(child, node.KSID);
                     }
                 }
             }
+
             foreach (var node in adNodes.Values.Where(x => string.IsNullOrEmpty(x.ParentGUID)))
             {
-                await addNode(node, bridgeEndpoint.NodeId);
+                await CompareNodes(node, bridgeEndpoint.NodeId);
             }
 
             // Move NodeIds that didn't include any ldap-users
@@ -440,6 +432,17 @@ namespace ZenviFen
             if (nodeIds.Count == 0)
             {
                 return Enumerable.Empty<long>();
+            }
+
+            // Depth below the bridge node; a node that is not empty keeps its parents too.
+            int calculateNodeDepth(long nodeId, int depth, bool nonEmpty)
+            {
+                if (nodeLookup.TryGetValue(nodeId, out var node) && depth < nodeLookup.Count)
+                {
+                    if (nonEmpty) nonEmptyNodes.Add(node.ParentId);
+                    return calculateNodeDepth(node.ParentId, depth + 1, nonEmpty);
+                }
+                return depth;
             }
 
             var nodeDepths = new Dictionary<long, int>();

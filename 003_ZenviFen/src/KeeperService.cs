@@ -108,7 +108,7 @@ namespace ZenviFen
             CallbackEnvelope(cb => cb.Shutdown(seconds, reason));
         }
 
-        public static void SendRefresh(RefreshType mode, object dataObject, string message)
+        public static void SendRefresh(RefreshType mode, object dataObject, string message = null)
         {
             CallbackEnvelope(cb => cb.Refresh(mode, dataObject, message));
         }

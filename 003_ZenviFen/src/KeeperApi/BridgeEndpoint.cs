@@ -6,6 +6,7 @@ using BrivaLin;
 using KeeperDirectoryServices.DataAccess;
 using KeeperSecurity.Authentication;
 using KeeperSecurity.Enterprise;
+using BrivaLin.Data;
 using KeeperSecurity.Utils;
 
 namespace ZenviFen.KeeperApi

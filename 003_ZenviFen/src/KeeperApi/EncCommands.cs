@@ -95,7 +95,7 @@ namespace ZenviFen.KeeperApi
             return rs;
         }
 
-        public static Task<ExecuteResponse> ExecuteCommand(IEnumerable<IExecuteSubCommand> commands, IAuthentication auth, Action<int, int> progress = null)
+        public static Task<ExecuteResponse> ExecuteCommand(this IEnumerable<IExecuteSubCommand> commands, IAuthentication auth, Action<int, int> progress = null)
         {
             return ExecuteCommand(
                 commands.ToArray(),
