@@ -34,20 +34,20 @@ namespace BrivaLin
 
     public interface IKeeperServiceCallback
     {
-        [OperationContract]
+        [OperationContract(IsOneWay = true)]
         void HeartBeat();
 
-        [OperationContract]
+        [OperationContract(IsOneWay = true)]
         void LogMessage(SeverityLevel severity, string message);
 
-        [OperationContract]
+        [OperationContract(IsOneWay = true)]
         void Shutdown(int seconds, string reason);
 
-        [OperationContract]
+        [OperationContract(IsOneWay = true)]
         [ServiceKnownType(typeof(Notification))]
         void Refresh(RefreshType mode, object dataObject, string message);
 
-        [OperationContract]
+        [OperationContract(IsOneWay = true)]
         void ServiceError(ServiceErrorType type);
     }
 }

@@ -107,6 +107,10 @@ namespace ZenviFen
                     _communicationsHost.Opened += CommunicationsHost_Opened;
                     _communicationsHost.Closed += CommunicationsHost_Closed;
                     _communicationsHost.Faulted += CommunicationsHost_Faulted;
+                    foreach (var endpoint in _communicationsHost.Description.Endpoints)
+                    {
+                        KnownTypesSerializerBehavior.Apply(endpoint.Contract);
+                    }
                     _communicationThread.Start();
 
                     Thread.Sleep(2000);

@@ -43,7 +43,7 @@ namespace ZenviFen
             }
             catch (CryptographicException)
             {
-                param.Flags = CspProviderFlags.UseNonExportableKey | CspProviderFlags.NoPrompt;
+                param.Flags = CspProviderFlags.NoPrompt;
                 try
                 {
                     RsaProvider = new RSACryptoServiceProvider(2048, param);
