@@ -1,0 +1,204 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Net.Sockets;
+using System.Security.Cryptography;
+using System.ServiceModel;
+using System.Text;
+using System.Threading;
+using BrivaLin;
+using KeeperSecurity.Utils;
+using Xunit;
+
+namespace Tests
+{
+    /// <summary>Starts the built service under mono-service, as the README does, on a reset data folder.</summary>
+    public class ServiceFixture : IDisposable
+    {
+        public const string Address = "net.tcp://127.0.0.1:8901/ZenviFen";
+        public static readonly string DataFolder = BrivaLin.Settings.BridgeDataFolder;
+        public readonly string LockFile = Path.Combine(Path.GetTempPath(), "jalbevex-test.lock");
+        public readonly string EventLogFolder = Path.Combine(Path.GetTempPath(), "jalbevex-test-log");
+        private Process _process;
+
+        public ServiceFixture()
+        {
+            Directory.CreateDirectory(DataFolder);
+            File.WriteAllText(Path.Combine(DataFolder, "ks_enterprise.sqlite"), "stale");
+            File.WriteAllText(Path.Combine(DataFolder, BrivaLin.Settings.ResetSettingsFileName), "");
+            Start();
+        }
+
+        public void Start()
+        {
+            var exe = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../003_ZenviFen/bin/Release/net48/JalbeVex.exe"));
+            var psi = new ProcessStartInfo("mono-service", $"--no-daemon -l:{LockFile} -d:{Path.GetDirectoryName(exe)} {exe}") { UseShellExecute = false };
+            psi.EnvironmentVariables["MONO_EVENTLOG_TYPE"] = "local:" + EventLogFolder;
+            File.Delete(LockFile);
+            _process = Process.Start(psi);
+            var until = DateTime.Now.AddSeconds(40);
+            while (DateTime.Now < until)
+            {
+                try
+                {
+                    using (new TcpClient("127.0.0.1", 8901)) return;
+                }
+                catch (SocketException)
+                {
+                    Thread.Sleep(300);
+                }
+            }
+            throw new Exception("The service did not open its endpoint");
+        }
+
+        public void Stop()
+        {
+            if (_process == null || _process.HasExited) return;
+            Process.Start("kill", _process.Id.ToString()).WaitForExit();
+            _process.WaitForExit(20000);
+        }
+
+        public void Dispose() => Stop();
+    }
+
+    public class Callback : IKeeperServiceCallback
+    {
+        public readonly ManualResetEventSlim HeartBeatSeen = new ManualResetEventSlim();
+        public readonly ManualResetEventSlim ShutdownSeen = new ManualResetEventSlim();
+        public void HeartBeat() => HeartBeatSeen.Set();
+        public void LogMessage(SeverityLevel severity, string message) { }
+        public void Shutdown(int seconds, string reason) => ShutdownSeen.Set();
+        public void Refresh(RefreshType mode, object dataObject, string message) { }
+        public void ServiceError(ServiceErrorType type) { }
+    }
+
+    /// <summary>A console session: connected, with a session key exchanged as the console does.</summary>
+    public class Session : IDisposable
+    {
+        public readonly Callback Callback = new Callback();
+        public readonly IKeeperService Service;
+        public readonly byte[] SessionKey = CryptoUtils.GenerateEncryptionKey();
+        private readonly DuplexChannelFactory<IKeeperService> _factory;
+
+        public Session()
+        {
+            _factory = new DuplexChannelFactory<IKeeperService>(new InstanceContext(Callback), new NetTcpBinding(SecurityMode.None), ServiceFixture.Address);
+            KnownTypesSerializerBehavior.Apply(_factory.Endpoint.Contract);
+            Service = _factory.CreateChannel();
+            Service.OpenSession();
+            using (var rsa = new RSACryptoServiceProvider())
+            {
+                rsa.ImportCspBlob(CryptoUtils.Base64UrlDecode(Service.GetPublicKey()));
+                KeyAccepted = Service.SetSessionKey(rsa.Encrypt(SessionKey, true).Base64UrlEncode());
+            }
+        }
+
+        public bool KeyAccepted { get; }
+        public string Encrypt(string text) => CryptoUtils.EncryptAesV2(Encoding.UTF8.GetBytes(text), SessionKey).Base64UrlEncode();
+        public string Decrypt(string text) => Encoding.UTF8.GetString(CryptoUtils.DecryptAesV2(CryptoUtils.Base64UrlDecode(text), SessionKey));
+
+        public void Dispose() => _factory.Abort();
+    }
+
+    [CollectionDefinition("service")]
+    public class ServiceCollection : ICollectionFixture<ServiceFixture> { }
+
+    [Collection("service")]
+    public class ServiceTests
+    {
+        private readonly ServiceFixture _fixture;
+        public ServiceTests(ServiceFixture fixture) { _fixture = fixture; }
+
+        [Fact]
+        public void StartResetsTheDataFolderAndCreatesTheDatabase()
+        {
+            Assert.False(File.Exists(Path.Combine(ServiceFixture.DataFolder, BrivaLin.Settings.ResetSettingsFileName)));
+            var db = File.ReadAllBytes(Path.Combine(ServiceFixture.DataFolder, "ks_enterprise.sqlite"));
+            Assert.StartsWith("SQLite format 3", Encoding.ASCII.GetString(db, 0, 15));
+            Assert.Contains("service_settings", Encoding.ASCII.GetString(db));
+        }
+
+        [Fact]
+        public void SessionExchangesKeysAndGetsHeartBeats()
+        {
+            using (var session = new Session())
+            {
+                Assert.True(session.KeyAccepted);
+                var configKey = CryptoUtils.DecryptAesV2(session.Service.GetConfigKey(), session.SessionKey);
+                Assert.Equal(32, configKey.Length);
+                Assert.True(session.Callback.HeartBeatSeen.Wait(TimeSpan.FromSeconds(15)));
+            }
+        }
+
+        [Fact]
+        public void EnterpriseSettingsRoundTripWithTheLdapPasswordProtected()
+        {
+            using (var session = new Session())
+            {
+                var settings = session.Service.GetEnterpriseSettings();
+                settings.LDAPHost = "127.0.0.1";
+                settings.LDAPPort = "3389";
+                settings.LDAPUser = "cn=admin,dc=example,dc=com";
+                settings.LDAPPass = session.Encrypt("Pa55-at-rest");
+                settings.IsOpenLDAP = true;
+                settings.PollingInterval = 30;
+                session.Service.SetEnterpriseSettings(settings);
+
+                var back = session.Service.GetEnterpriseSettings();
+                Assert.Equal("127.0.0.1", back.LDAPHost);
+                Assert.Equal("3389", back.LDAPPort);
+                Assert.Equal(30, back.PollingInterval);
+                Assert.NotEqual("Pa55-at-rest", back.LDAPPass);
+                Assert.Equal("Pa55-at-rest", session.Decrypt(back.LDAPPass));
+                var db = File.ReadAllBytes(Path.Combine(ServiceFixture.DataFolder, "ks_enterprise.sqlite"));
+                Assert.DoesNotContain("Pa55-at-rest", Encoding.UTF8.GetString(db));
+            }
+        }
+
+        [Fact]
+        public void BridgeSettingsAndCredentialsAreStored()
+        {
+            using (var session = new Session())
+            {
+                var treeKey = CryptoUtils.GenerateEncryptionKey();
+                session.Service.SetBridgeSettings(new EntBridgeSettings
+                {
+                    TreeKey = CryptoUtils.EncryptAesV2(treeKey, session.SessionKey),
+                    TransmissionKey = CryptoUtils.EncryptAesV2(CryptoUtils.GenerateEncryptionKey(), session.SessionKey),
+                    Bridge = new EntBridgeSeat { BridgeId = 5, NodeId = 6, EnterpriseName = "Example", NodeName = "Bridge", AdminAccountName = "admin@example.com", KeeperHost = "keepersecurity.com" },
+                });
+                session.Service.SetAdminCredential(new KeeperAdminLoginInfo { UserName = "admin@example.com", KeeperServer = "keepersecurity.com", DeviceToken = "token", DevicePrivateKey = CryptoUtils.EncryptAesV2(new byte[] { 1, 2 }, session.SessionKey) });
+                session.Service.SetProxyCredentials("http://127.0.0.1:3128", "proxy", session.Encrypt("proxy-pass"));
+                session.Service.DeleteProxyCredentials();
+
+                var back = session.Service.GetBridgeSettings();
+                Assert.Equal(5, back.Bridge.BridgeId);
+                Assert.Equal(6, back.Bridge.NodeId);
+                Assert.Equal("Example", back.Bridge.EnterpriseName);
+                Assert.Equal("keepersecurity.com", back.Bridge.KeeperHost);
+            }
+        }
+
+        [Fact]
+        public void StatusAndUserCountAnswer()
+        {
+            using (var session = new Session())
+            {
+                var status = session.Service.GetStatus();
+                Assert.True(status.HasFlag(ServiceErrorType.KEEPEROFFLINE));
+                Assert.Equal(0, session.Service.GetKeeperUserCount());
+            }
+        }
+
+        [Fact]
+        public void StopSendsTheShutdownNotice()
+        {
+            using (var session = new Session())
+            {
+                _fixture.Stop();
+                Assert.True(session.Callback.ShutdownSeen.Wait(TimeSpan.FromSeconds(15)));
+            }
+            _fixture.Start();
+        }
+    }
+}
