@@ -34,7 +34,12 @@ namespace Tests
             var exe = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../003_ZenviFen/bin/Release/net48/JalbeVex.exe"));
             var psi = new ProcessStartInfo("mono-service", $"--no-daemon -l:{LockFile} -d:{Path.GetDirectoryName(exe)} {exe}") { UseShellExecute = false };
             psi.EnvironmentVariables["MONO_EVENTLOG_TYPE"] = "local:" + EventLogFolder;
-            File.Delete(LockFile);
+            if (File.Exists(LockFile))
+            {
+                Process.Start("kill", File.ReadAllText(LockFile).Trim()).WaitForExit();
+                Thread.Sleep(2000);
+                File.Delete(LockFile);
+            }
             _process = Process.Start(psi);
             var until = DateTime.Now.AddSeconds(40);
             while (DateTime.Now < until)
