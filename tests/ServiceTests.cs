@@ -23,6 +23,7 @@ namespace Tests
 
         public ServiceFixture()
         {
+            Run("stubs/ldap/start.sh");
             Directory.CreateDirectory(DataFolder);
             File.WriteAllText(Path.Combine(DataFolder, "ks_enterprise.sqlite"), "stale");
             File.WriteAllText(Path.Combine(DataFolder, BrivaLin.Settings.ResetSettingsFileName), "");
@@ -63,7 +64,18 @@ namespace Tests
             _process.WaitForExit(20000);
         }
 
-        public void Dispose() => Stop();
+        public static void Run(string script)
+        {
+            var root = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../.."));
+            using (var p = Process.Start(new ProcessStartInfo("bash", Path.Combine(root, script)) { UseShellExecute = false }))
+                p.WaitForExit();
+        }
+
+        public void Dispose()
+        {
+            Stop();
+            Run("stubs/ldap/stop.sh");
+        }
     }
 
     public class Callback : IKeeperServiceCallback

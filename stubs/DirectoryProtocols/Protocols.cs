@@ -282,8 +282,9 @@ namespace System.DirectoryServices.Protocols
                 ReferralFollowing = false,
             };
             if (search.Controls.Count > 0)
-                cons.setControls(search.Controls.Select(c => new Nv.LdapControl(c.Type, c.IsCritical, (sbyte[])(Array)(c.GetValue() ?? new byte[0]))).ToArray());
-            var filter = search.Filter as string;
+                cons.setControls(search.Controls.Select(c => new Nv.LdapControl(c.Type, c.IsCritical, Array.ConvertAll(c.GetValue() ?? new byte[0], b => (sbyte)b))).ToArray());
+            // Like the framework, allow white space between the filter's parentheses (RFC 4515 has none).
+            var filter = System.Text.RegularExpressions.Regex.Replace(search.Filter as string ?? "", @"(?<=[()&|!])\s+(?=[()])", "");
             var response = new SearchResponse();
             try
             {
@@ -303,13 +304,13 @@ namespace System.DirectoryServices.Protocols
                     }
                     var e = new SearchResultEntry(entry.DN);
                     foreach (Nv.LdapAttribute a in entry.getAttributeSet())
-                        e.Attributes.Add(new DirectoryAttribute(a.Name, a.ByteValueArray.Select(v => (byte[])(Array)v)));
+                        e.Attributes.Add(new DirectoryAttribute(a.Name, a.ByteValueArray.Select(v => Array.ConvertAll(v, b => (byte)b))));
                     response.Entries.Add(e);
                 }
                 var controls = results.ResponseControls;
                 if (controls != null)
                     response.Controls = controls.Where(c => c.ID == "1.2.840.113556.1.4.319")
-                        .Select(c => (DirectoryControl)new PageResultResponseControl((byte[])(Array)c.getValue())).ToArray();
+                        .Select(c => (DirectoryControl)new PageResultResponseControl(Array.ConvertAll(c.getValue(), b => (byte)b))).ToArray();
                 response.ResultCode = ResultCode.Success;
             }
             catch (Nv.LdapException e)
