@@ -59,3 +59,37 @@ namespace Tests
         }
     }
 }
+
+namespace Tests
+{
+    [Collection("service")]
+    public class DirectoryLoginTests
+    {
+        [Fact]
+        public void AdministratorLoginIsCheckedAgainstTheDirectory()
+        {
+            using (var session = new Session())
+            {
+                var es = session.Service.GetEnterpriseSettings();
+                es.LDAPHost = "127.0.0.1";
+                es.LDAPPort = "3389";
+                es.LDAPSSL = false;
+                es.IsOpenLDAP = true;
+                es.LDAPUser = "cn=admin,dc=example,dc=com";
+                es.LDAPPass = session.Encrypt("secret");
+                session.Service.SetEnterpriseSettings(es);
+
+                const string dave = "uid=dave,ou=Corp,dc=example,dc=com";
+                Assert.True(session.Service.Login(dave, session.Encrypt("dave-pass"), "127.0.0.1", "3389", false, false, 0));
+                Assert.False(session.Service.Login(dave, session.Encrypt("wrong"), "127.0.0.1", "3389", false, false, 0));
+                Assert.False(session.Service.Login("uid=alice,ou=Sales,ou=Corp,dc=example,dc=com", session.Encrypt("alice-pass"), "127.0.0.1", "3389", false, false, 0));
+                Assert.False(session.Service.Login(dave, session.Encrypt("dave-pass"), "localhost", "3389", false, false, 0));
+                session.Service.Login(dave, session.Encrypt("dave-pass"), "127.0.0.1", "3389", false, false, 0);
+
+                var status = session.Service.GetStatus();
+                Assert.False(status.HasFlag(ServiceErrorType.ADOFFLINE));
+                Assert.False(status.HasFlag(ServiceErrorType.ADLOGIN));
+            }
+        }
+    }
+}

@@ -175,7 +175,9 @@ namespace BrivaLin.Data
 
         public static string GetDomainController()
         {
-            return System.Net.NetworkInformation.IPGlobalProperties.GetIPGlobalProperties().DomainName;
+            var domainName = System.Net.NetworkInformation.IPGlobalProperties.GetIPGlobalProperties().DomainName;
+            // Mono reports a machine outside any domain as "(none)" where Windows gives "".
+            return domainName == "(none)" ? "" : domainName;
         }
 
         public static IEnumerable<IAdDomain> QueryDomains(this ServiceSettings settings)
