@@ -4,16 +4,16 @@ namespace GarleRio.ZenviFenReference {
     [System.CodeDom.Compiler.GeneratedCodeAttribute("System.ServiceModel", "4.0.0.0")]
     public interface IKeeperServiceCallback {
         
-        [System.ServiceModel.OperationContractAttribute(Action="http://tempuri.org/IKeeperServiceV1/HeartBeat", ReplyAction="http://tempuri.org/IKeeperServiceV1/HeartBeatResponse")]
+        [System.ServiceModel.OperationContractAttribute(IsOneWay=true, Action="http://tempuri.org/IKeeperServiceV1/HeartBeat")]
         void HeartBeat();
         
-        [System.ServiceModel.OperationContractAttribute(Action="http://tempuri.org/IKeeperServiceV1/LogMessage", ReplyAction="http://tempuri.org/IKeeperServiceV1/LogMessageResponse")]
+        [System.ServiceModel.OperationContractAttribute(IsOneWay=true, Action="http://tempuri.org/IKeeperServiceV1/LogMessage")]
         void LogMessage(BrivaLin.SeverityLevel severity, string message);
         
-        [System.ServiceModel.OperationContractAttribute(Action="http://tempuri.org/IKeeperServiceV1/Shutdown", ReplyAction="http://tempuri.org/IKeeperServiceV1/ShutdownResponse")]
+        [System.ServiceModel.OperationContractAttribute(IsOneWay=true, Action="http://tempuri.org/IKeeperServiceV1/Shutdown")]
         void Shutdown(int seconds, string reason);
         
-        [System.ServiceModel.OperationContractAttribute(Action="http://tempuri.org/IKeeperServiceV1/Refresh", ReplyAction="http://tempuri.org/IKeeperServiceV1/RefreshResponse")]
+        [System.ServiceModel.OperationContractAttribute(IsOneWay=true, Action="http://tempuri.org/IKeeperServiceV1/Refresh")]
         [System.ServiceModel.ServiceKnownTypeAttribute(typeof(BrivaLin.EnterpriseSettings))]
         [System.ServiceModel.ServiceKnownTypeAttribute(typeof(BrivaLin.DomainSettings[]))]
         [System.ServiceModel.ServiceKnownTypeAttribute(typeof(BrivaLin.DomainSettings))]
@@ -29,7 +29,7 @@ namespace GarleRio.ZenviFenReference {
         [System.ServiceModel.ServiceKnownTypeAttribute(typeof(BrivaLin.RefreshType))]
         void Refresh(BrivaLin.RefreshType mode, object dataObject, string message);
         
-        [System.ServiceModel.OperationContractAttribute(Action="http://tempuri.org/IKeeperServiceV1/ServiceError", ReplyAction="http://tempuri.org/IKeeperServiceV1/ServiceErrorResponse")]
+        [System.ServiceModel.OperationContractAttribute(IsOneWay=true, Action="http://tempuri.org/IKeeperServiceV1/ServiceError")]
         void ServiceError(BrivaLin.ServiceErrorType type);
     }
 }
