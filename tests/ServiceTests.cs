@@ -99,7 +99,7 @@ namespace Tests
 
         public Session()
         {
-            _factory = new DuplexChannelFactory<IKeeperService>(new InstanceContext(Callback), new NetTcpBinding(SecurityMode.None), ServiceFixture.Address);
+            _factory = new DuplexChannelFactory<IKeeperService>(new InstanceContext(Callback), new NetTcpBinding(SecurityMode.None) { SendTimeout = TimeSpan.FromSeconds(20) }, ServiceFixture.Address);
             KnownTypesSerializerBehavior.Apply(_factory.Endpoint.Contract);
             Service = _factory.CreateChannel();
             Service.OpenSession();

@@ -47,6 +47,30 @@ namespace Tests
         }
 
         [Fact]
+        public void OldTablesAreMigratedIntoTheMappingTables()
+        {
+            var file = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".sqlite");
+            SQLiteConnection.CreateFile(file);
+            using (var db = new SQLiteConnection("Data Source=" + file + ";Version=3;Enlist=False;"))
+            {
+                db.Open();
+                foreach (var sql in new[] {
+                    "CREATE TABLE nodes (ADGUID TEXT, KSID INTEGER)", "INSERT INTO nodes VALUES ('n1', 11)",
+                    "CREATE TABLE keeper_ids (KSID INTEGER)", "INSERT INTO keeper_ids VALUES (4294967396)" })
+                {
+                    using (var cmd = new SQLiteCommand(sql, db)) cmd.ExecuteNonQuery();
+                }
+                Assert.Equal(StorageManager.DbStatus.ready, (StorageManager.DbStatus)StorageManager.ValidateDBTables(db).Data);
+                db.Open();
+                Assert.Equal(new[] { "n111" }, StorageManager.GetNodeMapping(db).Select(x => x.AdGuid + x.EnterpriseId));
+                Assert.True(StorageManager.TryGetAllocatedIds(1, db, out var range));
+                Assert.Equal(Tuple.Create(4294967396L, 1), range);
+                Assert.DoesNotContain("nodes", Sqlite.GetTables(db));
+            }
+            File.Delete(file);
+        }
+
+        [Fact]
         public void AppVersionParsesThreeParts()
         {
             Assert.Equal("14.3.2", new AppVersion("14.3.2.1").ToString());

@@ -5,6 +5,8 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 using System.Net;
+using System.Net.Sockets;
+using System.Reflection;
 using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using Nv = Novell.Directory.Ldap;
@@ -323,11 +325,20 @@ namespace System.DirectoryServices.Protocols
 
         public void Dispose()
         {
+            if (_conn == null) return;
+            // Closing the stream under Novell's reader thread makes that thread die of an
+            // ObjectDisposedException, which ends the process: end the socket's input first, so
+            // that the reader sees the end of the stream and stops as it does for a closed connection,
+            // and wait for it before disconnecting.
+            var connection = typeof(Nv.LdapConnection).GetField("conn", BindingFlags.Instance | BindingFlags.NonPublic)?.GetValue(_conn);
+            var socket = connection?.GetType().GetField("socket", BindingFlags.Instance | BindingFlags.NonPublic)?.GetValue(connection) as TcpClient;
             try
             {
-                _conn?.Disconnect();
+                socket?.Client?.Shutdown(SocketShutdown.Receive);
+                (connection?.GetType().GetField("reader", BindingFlags.Instance | BindingFlags.NonPublic)?.GetValue(connection) as System.Threading.Thread)?.Join(2000);
+                _conn.Disconnect();
             }
-            catch (Nv.LdapException) { }
+            catch (Exception) { }
             _conn = null;
         }
     }
