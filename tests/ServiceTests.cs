@@ -114,7 +114,12 @@ namespace Tests
         public string Encrypt(string text) => CryptoUtils.EncryptAesV2(Encoding.UTF8.GetBytes(text), SessionKey).Base64UrlEncode();
         public string Decrypt(string text) => Encoding.UTF8.GetString(CryptoUtils.DecryptAesV2(CryptoUtils.Base64UrlDecode(text), SessionKey));
 
-        public void Dispose() => _factory.Abort();
+        public void Dispose()
+        {
+            _factory.Abort();
+            // Mono's netTcp listener can miss a connection made while it is still dropping the last one.
+            Thread.Sleep(1000);
+        }
     }
 
     [CollectionDefinition("service")]
