@@ -32,6 +32,43 @@ namespace Tests
         }
 
         [Fact]
+        public void UserQueryPagesThroughMoreEntriesThanOnePage()
+        {
+            var ldif = new System.Text.StringBuilder("dn: ou=Bulk,dc=example,dc=com\nobjectClass: organizationalUnit\nou: Bulk\n\n");
+            for (var i = 0; i < 150; i++)
+            {
+                ldif.Append($"dn: uid=bulk{i},ou=Bulk,dc=example,dc=com\nobjectClass: inetOrgPerson\nuid: bulk{i}\ncn: Bulk {i}\nsn: Bulk\nmail: bulk{i}@example.com\n\n");
+            }
+            Ldap("ldapadd", ldif.ToString());
+            try
+            {
+                var emails = Settings().AdUserQuery().Select(x => x.Email).ToList();
+                Assert.Equal(154, emails.Count);
+                Assert.Contains("bulk149@example.com", emails);
+            }
+            finally
+            {
+                Ldap("ldapdelete", "", "-r", "ou=Bulk,dc=example,dc=com");
+            }
+        }
+
+        private static void Ldap(string tool, string input, params string[] args)
+        {
+            var psi = new System.Diagnostics.ProcessStartInfo(tool, "-x -H ldap://127.0.0.1:3389 -D cn=admin,dc=example,dc=com -w secret " + string.Join(" ", args.Select(a => "\"" + a + "\"")))
+            {
+                UseShellExecute = false, RedirectStandardInput = true, RedirectStandardOutput = true,
+            };
+            using (var p = System.Diagnostics.Process.Start(psi))
+            {
+                p.StandardInput.Write(input);
+                p.StandardInput.Close();
+                p.StandardOutput.ReadToEnd();
+                p.WaitForExit();
+                Assert.Equal(0, p.ExitCode);
+            }
+        }
+
+        [Fact]
         public void QueriesReturnTheSeededTree()
         {
             var settings = Settings();
@@ -86,10 +123,25 @@ namespace Tests
                 Assert.False(session.Service.Login(dave, session.Encrypt("dave-pass"), "localhost", "3389", false, false, 0));
                 session.Service.Login(dave, session.Encrypt("dave-pass"), "127.0.0.1", "3389", false, false, 0);
 
-                var status = session.Service.GetStatus();
-                Assert.False(status.HasFlag(ServiceErrorType.ADOFFLINE));
-                Assert.False(status.HasFlag(ServiceErrorType.ADLOGIN));
+                Assert.True(WaitForStatus(session, s => !s.HasFlag(ServiceErrorType.ADOFFLINE) && !s.HasFlag(ServiceErrorType.ADLOGIN)));
+
+                es.LDAPPass = session.Encrypt("wrong");
+                session.Service.SetEnterpriseSettings(es);
+                Assert.True(WaitForStatus(session, s => s.HasFlag(ServiceErrorType.ADLOGIN)));
+                es.LDAPPass = session.Encrypt("secret");
+                session.Service.SetEnterpriseSettings(es);
+                Assert.True(WaitForStatus(session, s => !s.HasFlag(ServiceErrorType.ADLOGIN)));
             }
+        }
+
+        private static bool WaitForStatus(Session session, System.Func<ServiceErrorType, bool> condition)
+        {
+            for (var i = 0; i < 50; i++)
+            {
+                if (condition(session.Service.GetStatus())) return true;
+                System.Threading.Thread.Sleep(200);
+            }
+            return false;
         }
     }
 }
