@@ -1,4 +1,5 @@
 using System;
+using System.Data.SQLite;
 using System.Diagnostics;
 using System.IO;
 using System.Net.Sockets;
@@ -8,6 +9,7 @@ using System.Text;
 using System.Threading;
 using BrivaLin;
 using KeeperSecurity.Utils;
+using ZenviFen.DataAccess;
 using Xunit;
 
 namespace Tests
@@ -191,7 +193,18 @@ namespace Tests
                 });
                 session.Service.SetAdminCredential(new KeeperAdminLoginInfo { UserName = "admin@example.com", KeeperServer = "keepersecurity.com", DeviceToken = "token", DevicePrivateKey = CryptoUtils.EncryptAesV2(new byte[] { 1, 2 }, session.SessionKey) });
                 session.Service.SetProxyCredentials("http://127.0.0.1:3128", "proxy", session.Encrypt("proxy-pass"));
-                session.Service.DeleteProxyCredentials();
+                using (var db = new SQLiteConnection("Data Source=" + Path.Combine(ServiceFixture.DataFolder, "ks_enterprise.sqlite") + ";Version=3;Enlist=False;"))
+                {
+                    var info = StorageManager.GetAdminLoginInfo(db, out _);
+                    Assert.Equal("admin@example.com", info.UserName);
+                    Assert.Equal("token", info.DeviceToken);
+                    Assert.Equal(new byte[] { 1, 2 }, info.DevicePrivateKey);
+                    Assert.True(StorageManager.GetProxyCredentials(db, out var url, out var user, out var password, out _));
+                    Assert.Equal(new[] { "http://127.0.0.1:3128", "proxy", "proxy-pass" }, new[] { url, user, password });
+                    session.Service.DeleteProxyCredentials();
+                    StorageManager.GetProxyCredentials(db, out url, out _, out _, out _);
+                    Assert.True(string.IsNullOrEmpty(url));
+                }
 
                 var back = session.Service.GetBridgeSettings();
                 Assert.Equal(5, back.Bridge.BridgeId);
