@@ -82,6 +82,7 @@ namespace Tests
 
             var roles = settings.LDAPRoleQuery(nodes);
             Assert.True(roles.Success, roles.Message);
+            Assert.Equal(new[] { "Engineers" }, roles.ResultList.Cast<KSRole>().Select(x => x.Name));
             var teams = settings.LDAPTeamQuery(nodes);
             Assert.Equal(new[] { "Engineers", "Evdavan Admins", "Sales Team" }, teams.ResultList.Cast<KSTeam>().Select(x => x.Name).OrderBy(x => x));
 
@@ -90,6 +91,9 @@ namespace Tests
             var list = users.ResultList.Cast<KSUser>().ToList();
             Assert.Equal(new[] { "alice@example.com", "bob@example.com", "carol@example.com", "dave@example.com" }, list.Select(x => x.Email).OrderBy(x => x));
             Assert.True(list.Single(x => x.Email == "carol@example.com").IsDisabled);
+            var schema = settings.GetSchemaAttributes("user").ToList();
+            Assert.Contains("employeeNumber", schema);
+            Assert.Contains("sn", schema);
             var bob = list.Single(x => x.Email == "bob@example.com");
             Assert.NotEmpty(bob.MemberOfTeam);
             Assert.NotEmpty(bob.MemberOfRole);
@@ -114,7 +118,12 @@ namespace Tests
                 es.IsOpenLDAP = true;
                 es.LDAPUser = "cn=admin,dc=example,dc=com";
                 es.LDAPPass = session.Encrypt("secret");
+                es.Domains = DirectoryTests.Settings().Domains.Select(d => new DomainSettings(d)).ToArray();
                 session.Service.SetEnterpriseSettings(es);
+
+                var saved = new ServiceSettings(session.Service.GetEnterpriseSettings());
+                saved.LDAPPass = session.Decrypt(saved.LDAPPass);
+                Assert.Contains(saved.QueryADTree().ResultList.Cast<TreeNode>(), x => x.Name == "Backend");
 
                 const string dave = "uid=dave,ou=Corp,dc=example,dc=com";
                 Assert.True(session.Service.Login(dave, session.Encrypt("dave-pass"), "127.0.0.1", "3389", false, false, 0));
