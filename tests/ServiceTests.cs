@@ -84,10 +84,17 @@ namespace Tests
     {
         public readonly ManualResetEventSlim HeartBeatSeen = new ManualResetEventSlim();
         public readonly ManualResetEventSlim ShutdownSeen = new ManualResetEventSlim();
+        public readonly ManualResetEventSlim PollingDone = new ManualResetEventSlim();
+        public readonly System.Collections.Concurrent.ConcurrentQueue<string> Progress = new System.Collections.Concurrent.ConcurrentQueue<string>();
         public void HeartBeat() => HeartBeatSeen.Set();
         public void LogMessage(SeverityLevel severity, string message) { }
         public void Shutdown(int seconds, string reason) => ShutdownSeen.Set();
-        public void Refresh(RefreshType mode, object dataObject, string message) { }
+        public void Refresh(RefreshType mode, object dataObject, string message)
+        {
+            if (mode != RefreshType.POLLING) return;
+            Progress.Enqueue(dataObject + " " + message);
+            if (message == "Sleeping") PollingDone.Set();
+        }
         public void ServiceError(ServiceErrorType type) { }
     }
 

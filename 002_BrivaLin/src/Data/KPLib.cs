@@ -528,7 +528,8 @@ namespace BrivaLin.Data
 
         public static string GetVersion()
         {
-            string[] ver = Process.GetCurrentProcess().MainModule.FileVersionInfo.FileVersion.Split(".".ToCharArray());
+            // The program's own file version: under mono-service the process's main module is mono itself.
+            string[] ver = FileVersionInfo.GetVersionInfo(System.Reflection.Assembly.GetEntryAssembly().Location).FileVersion.Split(".".ToCharArray());
             var version = $"{ver[0]}.{ver[1]}.{ver[2]}";
             return version;
         }
