@@ -7,6 +7,7 @@ using BrivaLin.Api;
 using KeeperSecurity.Authentication;
 using KeeperSecurity.Authentication.Sync;
 using KeeperSecurity.Configuration;
+using KeeperSecurity.Enterprise;
 using KeeperSecurity.Utils;
 using Xunit;
 
@@ -66,8 +67,63 @@ namespace Tests
             }
         }
 
+        /// The enterprise as the cloud holds it, read through the SDK's loader.
+        public class Snapshot
+        {
+            public readonly EnterpriseData Data = new EnterpriseData();
+            public readonly RoleData Roles = new RoleData();
+            public readonly QueuedTeamData Queued = new QueuedTeamData();
+            public readonly byte[] TreeKey;
+
+            public Snapshot(int managedCompanyId = 0)
+            {
+                using (var auth = LoginAdmin(new InMemoryConfigurationStorage()))
+                {
+                    var loader = new EnterpriseLoader(auth, Data, Roles, Queued, new ManagedCompanyData());
+                    loader.Load().Wait();
+                    TreeKey = loader.TreeKey;
+                    if (managedCompanyId > 0)
+                    {
+                        var mc = new ManagedCompanyAuth();
+                        mc.LoginToManagedCompany(loader, managedCompanyId).Wait();
+                        loader = new EnterpriseLoader(mc, Data, Roles, Queued);
+                        loader.Load().Wait();
+                        TreeKey = loader.TreeKey;
+                    }
+                }
+            }
+
+            public string Name(string encryptedData) =>
+                ApiCommands.ParseKeeperJsonData<EnterpriseEntityData>(CryptoUtils.DecryptAesV1(CryptoUtils.Base64UrlDecode(encryptedData), TreeKey)).DisplayName;
+            public string[] NodeNames => Data.Nodes.Select(x => Name(x.EncryptedData)).OrderBy(x => x).ToArray();
+            public string[] Emails => Data.Users.Select(x => x.Email).OrderBy(x => x).ToArray();
+            public string[] TeamNames => Data.Teams.Select(x => x.Name).OrderBy(x => x).ToArray();
+        }
+
+        public static void ConfigureDirectory(Session session)
+        {
+            var es = session.Service.GetEnterpriseSettings();
+            es.LDAPHost = "127.0.0.1";
+            es.LDAPPort = "3389";
+            es.LDAPSSL = false;
+            es.IsOpenLDAP = true;
+            es.LDAPUser = "cn=admin,dc=example,dc=com";
+            es.LDAPPass = session.Encrypt("secret");
+            es.Domains = DirectoryTests.Settings().Domains.Select(d => new DomainSettings(d)).ToArray();
+            es.LdapAttributes = new[] { new LdapAttribute { Attribute = "EMail", Value = "mail" } };
+            session.Service.SetEnterpriseSettings(es);
+            Thread.Sleep(2000);
+        }
+
+        public static void RunCycle(Session session)
+        {
+            session.Callback.PollingDone.Reset();
+            session.Service.RunCycle(false);
+            Assert.True(session.Callback.PollingDone.Wait(TimeSpan.FromSeconds(120)));
+        }
+
         [Fact]
-        public void RegisteredBridgeBringsTheCloudOnline()
+        public void RegistrationAndSyncCyclesMirrorTheDirectory()
         {
             using (var session = new Session())
             {
@@ -79,23 +135,22 @@ namespace Tests
                     status = session.Service.GetStatus();
                 }
                 Assert.False(status.HasFlag(ServiceErrorType.KEEPEROFFLINE));
-                Assert.Equal(0, session.Service.GetKeeperUserCount());
 
-                var es = session.Service.GetEnterpriseSettings();
-                es.LDAPHost = "127.0.0.1";
-                es.LDAPPort = "3389";
-                es.LDAPSSL = false;
-                es.IsOpenLDAP = true;
-                es.LDAPUser = "cn=admin,dc=example,dc=com";
-                es.LDAPPass = session.Encrypt("secret");
-                es.Domains = DirectoryTests.Settings().Domains.Select(d => new DomainSettings(d)).ToArray();
-                es.LdapAttributes = new[] { new LdapAttribute { Attribute = "EMail", Value = "mail" } };
-                session.Service.SetEnterpriseSettings(es);
-                Thread.Sleep(2000);
-                session.Callback.PollingDone.Reset();
-                session.Service.RunCycle(false);
-                Assert.True(session.Callback.PollingDone.Wait(TimeSpan.FromSeconds(120)));
-                File.Copy(Path.Combine(ServiceFixture.DataFolder, "cloud-state.json"), "/tmp/cloud-after-cycle.json", true);
+                ConfigureDirectory(session);
+                RunCycle(session);
+                var first = new Snapshot();
+                Assert.Equal(new[] { "Backend", "Corp", "Directory Bridge", "Engineering", "Example Enterprise", "example.com", "Sales" }, first.NodeNames);
+                Assert.Equal(new[] { "admin@example.com", "alice@example.com", "bob@example.com", "dave@example.com" }, first.Emails);
+                Assert.All(first.Data.Users.Where(x => x.Email != Admin), x => Assert.Equal(UserStatus.Invited, x.UserStatus));
+                Assert.Equal(new[] { "Engineers", "Evdavan Admins", "Sales Team" }, first.TeamNames);
+                var role = Assert.Single(first.Roles.Roles);
+                Assert.Equal("Engineers", first.Name(role.EncryptedData));
+                var bob = first.Data.Users.Single(x => x.Email == "bob@example.com").Id;
+                Assert.Equal(new[] { bob }, first.Roles.GetUsersForRole(role.Id));
+                var engineers = first.Data.Teams.Single(x => x.Name == "Engineers").Uid;
+                Assert.Equal(new[] { bob }, first.Queued.GetQueuedUsersForTeam(engineers));
+                Assert.Equal(3, session.Service.GetKeeperUserCount());
+                Assert.Contains(session.Callback.Progress, x => x.StartsWith("5 "));
             }
         }
     }
