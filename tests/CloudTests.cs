@@ -151,6 +151,39 @@ namespace Tests
                 Assert.Equal(new[] { bob }, first.Queued.GetQueuedUsersForTeam(engineers));
                 Assert.Equal(3, session.Service.GetKeeperUserCount());
                 Assert.Contains(session.Callback.Progress, x => x.StartsWith("5 "));
+
+                // The directory changes: a user and an OU go, a group is renamed, a user is locked.
+                try
+                {
+                    DirectoryTests.Ldap("ldapdelete", "", "uid=alice,ou=Sales,ou=Corp,dc=example,dc=com");
+                    DirectoryTests.Ldap("ldapdelete", "", "cn=Sales Team,ou=Sales,ou=Corp,dc=example,dc=com");
+                    DirectoryTests.Ldap("ldapdelete", "", "ou=Sales,ou=Corp,dc=example,dc=com");
+                    DirectoryTests.Ldap("ldapmodrdn", "", "-r", "cn=Engineers,ou=Engineering,ou=Corp,dc=example,dc=com", "cn=Developers");
+                    DirectoryTests.Ldap("ldapmodify", "dn: uid=bob,ou=Backend,ou=Engineering,ou=Corp,dc=example,dc=com\nchangetype: modify\nadd: pwdAccountLockedTime\npwdAccountLockedTime: 000001010000Z\n", "-e", "relax");
+                    session.Callback.PollingDone.Reset();
+                    session.Service.RunCycle(false);
+                    session.Service.RunCycle(false);
+                    Assert.True(session.Callback.PollingDone.Wait(TimeSpan.FromSeconds(120)));
+                    Assert.Contains(session.Callback.Progress, x => x.EndsWith("InProgress"));
+
+                    var second = new Snapshot();
+                    Assert.Equal(new[] { "Backend", "Corp", "Directory Bridge", "Engineering", "Example Enterprise", "example.com" }, second.NodeNames);
+                    // Alice left the directory and bob is locked there: both were still invited, so both are deleted.
+                    Assert.Equal(new[] { "admin@example.com", "dave@example.com" }, second.Emails);
+                    Assert.Equal(new[] { "Developers", "Evdavan Admins" }, second.TeamNames);
+                    Assert.Equal(engineers, second.Data.Teams.Single(x => x.Name == "Developers").Uid);
+                    Assert.Empty(second.Roles.Roles);
+
+                    RunCycle(session);
+                    var third = new Snapshot();
+                    Assert.Equal(second.NodeNames, third.NodeNames);
+                    Assert.Equal(second.Data.Users.Select(x => x.Id + " " + x.UserStatus), third.Data.Users.Select(x => x.Id + " " + x.UserStatus));
+                    Assert.Equal(second.Data.Teams.Select(x => x.Uid + x.Name), third.Data.Teams.Select(x => x.Uid + x.Name));
+                }
+                finally
+                {
+                    ServiceFixture.Run("stubs/ldap/start.sh");
+                }
             }
         }
     }

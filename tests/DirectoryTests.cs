@@ -52,7 +52,7 @@ namespace Tests
             }
         }
 
-        private static void Ldap(string tool, string input, params string[] args)
+        public static void Ldap(string tool, string input, params string[] args)
         {
             var psi = new System.Diagnostics.ProcessStartInfo(tool, "-x -H ldap://127.0.0.1:3389 -D cn=admin,dc=example,dc=com -w secret " + string.Join(" ", args.Select(a => "\"" + a + "\"")))
             {
