@@ -123,6 +123,21 @@ namespace Tests
         }
 
         [Fact]
+        public void ManagedCompanyCycleRunsAgainstThatCompany()
+        {
+            using (var session = new Session())
+            {
+                Register(session, 5302);
+                ConfigureDirectory(session);
+                RunCycle(session);
+                var mc = new Snapshot(5302);
+                Assert.Equal(new[] { "Backend", "Corp", "Engineering", "Example Managed Company", "example.com", "MC Bridge", "Sales" }, mc.NodeNames);
+                Assert.Equal(new[] { "alice@example.com", "bob@example.com", "dave@example.com" }, mc.Emails);
+                Assert.Equal(new[] { "Directory Bridge", "Example Enterprise" }, new Snapshot().NodeNames);
+            }
+        }
+
+        [Fact]
         public void RegistrationAndSyncCyclesMirrorTheDirectory()
         {
             using (var session = new Session())
