@@ -39,7 +39,7 @@ namespace Tests
             psi.EnvironmentVariables["MONO_EVENTLOG_TYPE"] = "local:" + EventLogFolder;
             if (File.Exists(LockFile))
             {
-                Process.Start("kill", File.ReadAllText(LockFile).Trim()).WaitForExit();
+                Process.Start("kill", "-9 " + File.ReadAllText(LockFile).Trim()).WaitForExit();
                 Thread.Sleep(2000);
                 File.Delete(LockFile);
             }
