@@ -115,11 +115,35 @@ namespace Tests
             Thread.Sleep(2000);
         }
 
-        public static void RunCycle(Session session)
+        public static void RunCycle(Session session, bool zeroOverride = false)
         {
             session.Callback.PollingDone.Reset();
-            session.Service.RunCycle(false);
+            session.Service.RunCycle(zeroOverride);
             Assert.True(session.Callback.PollingDone.Wait(TimeSpan.FromSeconds(120)));
+        }
+
+        [Fact]
+        public void EmptyDirectoryAnswerKeepsTeamsUnlessOverridden()
+        {
+            using (var session = new Session())
+            {
+                Register(session);
+                ConfigureDirectory(session);
+                RunCycle(session);
+                var es = session.Service.GetEnterpriseSettings();
+                es.LDAPPass = session.Encrypt(session.Decrypt(es.LDAPPass));
+                es.Domains[0].UserFilter = "(uid=nobody)";
+                es.Domains[0].TeamFilter = "(cn=nobody)";
+                session.Service.SetEnterpriseSettings(es);
+                Thread.Sleep(2000);
+
+                // Only active users are kept by the guard; invited ones are deleted either way.
+                RunCycle(session);
+                Assert.Equal(3, new Snapshot().TeamNames.Length);
+
+                RunCycle(session, true);
+                Assert.Empty(new Snapshot().TeamNames);
+            }
         }
 
         [Fact]
