@@ -1,7 +1,10 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Runtime.Serialization.Json;
 using System.Threading;
+using System.Xml;
+using System.Xml.Linq;
 using BrivaLin;
 using BrivaLin.Api;
 using KeeperSecurity.Authentication;
@@ -100,6 +103,30 @@ namespace Tests
             public string[] TeamNames => Data.Teams.Select(x => x.Name).OrderBy(x => x).ToArray();
         }
 
+        /// Plays a user accepting the invitation: the cloud state gets an active user with an account and keys.
+        public static void AcceptInvitation(string email)
+        {
+            var file = Path.Combine(ServiceFixture.DataFolder, "cloud-state.json");
+            XElement state;
+            using (var reader = JsonReaderWriterFactory.CreateJsonReader(File.ReadAllBytes(file), XmlDictionaryReaderQuotas.Max))
+                state = XElement.Load(reader);
+            var user = state.Element("users").Elements().Single(x => x.Element("email").Value == email);
+            user.Element("status").Value = "active";
+            CryptoUtils.GenerateRsaKey(out var rsaPrivate, out var rsaPublic);
+            CryptoUtils.GenerateEcKey(out var ecPrivate, out var ecPublic);
+            XElement S(string name, string value) => new XElement(name, new XAttribute("type", "string"), value);
+            state.Element("accounts").Add(new XElement("item", new XAttribute("type", "object"),
+                S("username", email), S("password", "accepted"),
+                new XElement("enterprise_id", new XAttribute("type", "number"), user.Element("enterprise_id").Value),
+                S("data_key", CryptoUtils.GenerateEncryptionKey().Base64UrlEncode()),
+                S("rsa_private", CryptoUtils.UnloadRsaPrivateKey(rsaPrivate).Base64UrlEncode()), S("rsa_public", CryptoUtils.UnloadRsaPublicKey(rsaPublic).Base64UrlEncode()),
+                S("ec_private", CryptoUtils.UnloadEcPrivateKey(ecPrivate).Base64UrlEncode()), S("ec_public", CryptoUtils.UnloadEcPublicKey(ecPublic).Base64UrlEncode())));
+            state.Descendants().Where(x => (string)x.Attribute("type") == "null").Remove();
+            using (var fs = File.Create(file))
+            using (var writer = JsonReaderWriterFactory.CreateJsonWriter(fs))
+                state.WriteTo(writer);
+        }
+
         public static void ConfigureDirectory(Session session)
         {
             var es = session.Service.GetEnterpriseSettings();
@@ -190,6 +217,8 @@ namespace Tests
                 Assert.Equal(new[] { bob }, first.Queued.GetQueuedUsersForTeam(engineers));
                 Assert.Equal(3, session.Service.GetKeeperUserCount());
                 Assert.Contains(session.Callback.Progress, x => x.StartsWith("5 "));
+                AcceptInvitation("bob@example.com");
+                AcceptInvitation("dave@example.com");
 
                 // The directory changes: a user and an OU go, a group is renamed, a user is locked.
                 try
@@ -207,8 +236,12 @@ namespace Tests
 
                     var second = new Snapshot();
                     Assert.Equal(new[] { "Backend", "Corp", "Directory Bridge", "Engineering", "Example Enterprise", "example.com" }, second.NodeNames);
-                    // Alice left the directory and bob is locked there: both were still invited, so both are deleted.
-                    Assert.Equal(new[] { "admin@example.com", "dave@example.com" }, second.Emails);
+                    // Alice, still invited, left the directory: deleted. Bob, active, is locked there: disabled.
+                    Assert.Equal(new[] { "admin@example.com", "bob@example.com", "dave@example.com" }, second.Emails);
+                    Assert.Equal(UserStatus.Disabled, second.Data.Users.Single(x => x.Email == "bob@example.com").UserStatus);
+                    // Dave's queued membership of the administrators' team is approved now that he is active.
+                    var dave = second.Data.Users.Single(x => x.Email == "dave@example.com").Id;
+                    Assert.Contains(dave, second.Data.GetUsersForTeam(second.Data.Teams.Single(x => x.Name == "Evdavan Admins").Uid));
                     Assert.Equal(new[] { "Developers", "Evdavan Admins" }, second.TeamNames);
                     Assert.Equal(engineers, second.Data.Teams.Single(x => x.Name == "Developers").Uid);
                     Assert.Empty(second.Roles.Roles);
