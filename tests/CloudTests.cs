@@ -227,6 +227,7 @@ namespace Tests
                     DirectoryTests.Ldap("ldapdelete", "", "cn=Sales Team,ou=Sales,ou=Corp,dc=example,dc=com");
                     DirectoryTests.Ldap("ldapdelete", "", "ou=Sales,ou=Corp,dc=example,dc=com");
                     DirectoryTests.Ldap("ldapmodrdn", "", "-r", "cn=Engineers,ou=Engineering,ou=Corp,dc=example,dc=com", "cn=Developers");
+                    DirectoryTests.Ldap("ldapadd", "dn: ou=Ops,ou=Corp,dc=example,dc=com\nobjectClass: organizationalUnit\nou: Ops\n\ndn: ou=Night,ou=Ops,ou=Corp,dc=example,dc=com\nobjectClass: organizationalUnit\nou: Night\n");
                     DirectoryTests.Ldap("ldapmodify", "dn: uid=bob,ou=Backend,ou=Engineering,ou=Corp,dc=example,dc=com\nchangetype: modify\nadd: pwdAccountLockedTime\npwdAccountLockedTime: 000001010000Z\n", "-e", "relax");
                     session.Callback.PollingDone.Reset();
                     session.Service.RunCycle(false);
@@ -235,7 +236,7 @@ namespace Tests
                     Assert.Contains(session.Callback.Progress, x => x.EndsWith("InProgress"));
 
                     var second = new Snapshot();
-                    Assert.Equal(new[] { "Backend", "Corp", "Directory Bridge", "Engineering", "Example Enterprise", "example.com" }, second.NodeNames);
+                    Assert.Equal(new[] { "Backend", "Corp", "Directory Bridge", "Engineering", "Example Enterprise", "example.com", "Night", "Ops" }, second.NodeNames);
                     // Alice, still invited, left the directory: deleted. Bob, active, is locked there: disabled.
                     Assert.Equal(new[] { "admin@example.com", "bob@example.com", "dave@example.com" }, second.Emails);
                     Assert.Equal(UserStatus.Disabled, second.Data.Users.Single(x => x.Email == "bob@example.com").UserStatus);
@@ -251,6 +252,11 @@ namespace Tests
                     Assert.Equal(second.NodeNames, third.NodeNames);
                     Assert.Equal(second.Data.Users.Select(x => x.Id + " " + x.UserStatus), third.Data.Users.Select(x => x.Id + " " + x.UserStatus));
                     Assert.Equal(second.Data.Teams.Select(x => x.Uid + x.Name), third.Data.Teams.Select(x => x.Uid + x.Name));
+
+                    // A removed subtree is deleted deepest first, or its parent would not be empty.
+                    DirectoryTests.Ldap("ldapdelete", "", "-r", "ou=Ops,ou=Corp,dc=example,dc=com");
+                    RunCycle(session);
+                    Assert.Equal(new[] { "Backend", "Corp", "Directory Bridge", "Engineering", "Example Enterprise", "example.com" }, new Snapshot().NodeNames);
                 }
                 finally
                 {
