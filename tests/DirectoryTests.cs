@@ -111,15 +111,8 @@ namespace Tests
         {
             using (var session = new Session())
             {
+                CloudTests.ConfigureDirectory(session);
                 var es = session.Service.GetEnterpriseSettings();
-                es.LDAPHost = "127.0.0.1";
-                es.LDAPPort = "3389";
-                es.LDAPSSL = false;
-                es.IsOpenLDAP = true;
-                es.LDAPUser = "cn=admin,dc=example,dc=com";
-                es.LDAPPass = session.Encrypt("secret");
-                es.Domains = DirectoryTests.Settings().Domains.Select(d => new DomainSettings(d)).ToArray();
-                session.Service.SetEnterpriseSettings(es);
 
                 var saved = new ServiceSettings(session.Service.GetEnterpriseSettings());
                 saved.LDAPPass = session.Decrypt(saved.LDAPPass);
