@@ -12,6 +12,8 @@ using KeeperSecurity.Authentication.Sync;
 using KeeperSecurity.Configuration;
 using KeeperSecurity.Enterprise;
 using KeeperSecurity.Utils;
+using BrivaLin.Data;
+using ZenviFen.KeeperApi;
 using Xunit;
 
 namespace Tests
@@ -147,6 +149,39 @@ namespace Tests
             session.Callback.PollingDone.Reset();
             session.Service.RunCycle(zeroOverride);
             Assert.True(session.Callback.PollingDone.Wait(TimeSpan.FromSeconds(120)));
+        }
+
+        [Fact]
+        public void CloudNodesAreMatchedByPathBeforeNewOnesAreAdded()
+        {
+            using (var session = new Session())
+            {
+                Register(session);
+                long domainNode, corpNode;
+                using (var auth = LoginAdmin(new InMemoryConfigurationStorage()))
+                {
+                    var loader = new EnterpriseLoader(auth, new EnterpriseData());
+                    loader.Load().Wait();
+                    var bridgeNode = session.Service.GetBridgeSettings().Bridge.NodeId;
+                    var ids = EncCommands.AllocateEnterpriseIDs(auth).Result;
+                    domainNode = ids.Item1;
+                    corpNode = ids.Item1 + 1;
+                    var commands = new[] { Tuple.Create(domainNode, bridgeNode, "example.com"), Tuple.Create(corpNode, domainNode, "Corp") }.Select(x =>
+                    {
+                        var node = new KeeperNode { DisplayName = x.Item3 };
+                        node.GetObjectEncryptedData(loader.TreeKey);
+                        return (IExecuteSubCommand)new NodeAddUpdateCommand { Command = "node_add", NodeId = x.Item1, ParentId = x.Item2, EncryptedData = node.EncryptedData };
+                    });
+                    Assert.True(commands.ExecuteCommand(auth).Result.Results.All(x => x.IsSuccess));
+                }
+
+                ConfigureDirectory(session);
+                RunCycle(session);
+                var snapshot = new Snapshot();
+                Assert.Equal(new[] { "Backend", "Corp", "Directory Bridge", "Engineering", "Example Enterprise", "example.com", "Sales" }, snapshot.NodeNames);
+                Assert.Equal("Corp", snapshot.Name(snapshot.Data.Nodes.Single(x => x.Id == corpNode).EncryptedData));
+                Assert.Contains(snapshot.Data.Nodes, x => x.ParentNodeId == corpNode);
+            }
         }
 
         [Fact]

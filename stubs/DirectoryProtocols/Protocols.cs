@@ -279,7 +279,9 @@ namespace System.DirectoryServices.Protocols
             var conn = Connection();
             var cons = new Nv.LdapSearchConstraints
             {
-                TimeLimit = (int)Timeout.TotalMilliseconds,
+                // The server enforces the time limit: a client-side limit makes Novell abandon the
+                // request, and a reply that still arrives then kills its reader thread.
+                ServerTimeLimit = (int)Timeout.TotalSeconds,
                 BatchSize = 0,
                 ReferralFollowing = false,
             };
