@@ -55,10 +55,19 @@ namespace Tests
                 Assert.True(registered.IsSuccess, registered.message);
                 Assert.False(auth.GetAvailableBridges(null).Result.Bridges.Any(x => x.BridgeId == settings.Bridge.BridgeId));
 
+                var me = auth.LoadAccountSummary().Result;
+                var device = me.Devices.Single(x => x.EncryptedDeviceToken.SequenceEqual(auth.DeviceToken));
+                if (!device.EncryptedDataKeyPresent) auth.RegisterDataKeyForDevice(device).Wait();
+                Assert.True(auth.LoadAccountSummary().Result.Devices.Single(x => x.EncryptedDeviceToken.SequenceEqual(auth.DeviceToken)).EncryptedDataKeyPresent);
+                auth.SetSessionParameter("persistent_login", "1").Wait();
+                auth.SetSessionInactivityTimeout(2880).Wait();
+
                 var info = storage.ToAdminLoginInfo();
                 info.McEnterpriseId = managedCompanyId;
                 info.DevicePrivateKey = CryptoUtils.EncryptAesV2(info.DevicePrivateKey, session.SessionKey);
                 session.Service.SetAdminCredential(info);
+                // The service then signs in on its own and sends its status; wait for that.
+                session.Callback.StatusSent.Reset();
                 session.Service.SetBridgeSettings(new EntBridgeSettings
                 {
                     TreeKey = CryptoUtils.EncryptAesV2(settings.TreeKey, session.SessionKey),
@@ -69,6 +78,7 @@ namespace Tests
                         EnterpriseName = bridges.EnterpriseName, AdminAccountName = auth.Username, KeeperHost = auth.Endpoint.Server,
                     },
                 });
+                Assert.True(session.Callback.StatusSent.Wait(TimeSpan.FromSeconds(60)));
             }
         }
 
@@ -140,8 +150,9 @@ namespace Tests
             es.LDAPPass = session.Encrypt("secret");
             es.Domains = DirectoryTests.Settings().Domains.Select(d => new DomainSettings(d)).ToArray();
             es.LdapAttributes = new[] { new LdapAttribute { Attribute = "EMail", Value = "mail" } };
+            session.Callback.StatusSent.Reset();
             session.Service.SetEnterpriseSettings(es);
-            Thread.Sleep(2000);
+            Assert.True(session.Callback.StatusSent.Wait(TimeSpan.FromSeconds(60)));
         }
 
         public static void RunCycle(Session session, bool zeroOverride = false)
@@ -196,8 +207,9 @@ namespace Tests
                 es.LDAPPass = session.Encrypt(session.Decrypt(es.LDAPPass));
                 es.Domains[0].UserFilter = "(uid=nobody)";
                 es.Domains[0].TeamFilter = "(cn=nobody)";
+                session.Callback.StatusSent.Reset();
                 session.Service.SetEnterpriseSettings(es);
-                Thread.Sleep(2000);
+                Assert.True(session.Callback.StatusSent.Wait(TimeSpan.FromSeconds(60)));
 
                 // Only active users are kept by the guard; invited ones are deleted either way.
                 RunCycle(session);
@@ -229,13 +241,7 @@ namespace Tests
             using (var session = new Session())
             {
                 Register(session);
-                ServiceErrorType status = ServiceErrorType.KEEPEROFFLINE;
-                for (var i = 0; i < 50 && status.HasFlag(ServiceErrorType.KEEPEROFFLINE); i++)
-                {
-                    Thread.Sleep(300);
-                    status = session.Service.GetStatus();
-                }
-                Assert.False(status.HasFlag(ServiceErrorType.KEEPEROFFLINE));
+                Assert.False(session.Service.GetStatus().HasFlag(ServiceErrorType.KEEPEROFFLINE));
 
                 ConfigureDirectory(session);
                 RunCycle(session);

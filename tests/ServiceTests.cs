@@ -95,7 +95,8 @@ namespace Tests
             Progress.Enqueue(dataObject + " " + message);
             if (message == "Sleeping") PollingDone.Set();
         }
-        public void ServiceError(ServiceErrorType type) { }
+        public readonly ManualResetEventSlim StatusSent = new ManualResetEventSlim();
+        public void ServiceError(ServiceErrorType type) => StatusSent.Set();
     }
 
     /// <summary>A console session: connected, with a session key exchanged as the console does.</summary>

@@ -261,8 +261,18 @@ namespace KeeperSecurity.Authentication
             return true;
         }));
 
-        public virtual Task SetSessionParameter(string name, string value) => Task.FromResult(OnServer(state => true));
-        public virtual Task SetSessionInactivityTimeout(int minutes) => Task.FromResult(OnServer(state => true));
+        public virtual Task SetSessionParameter(string name, string value) => Task.FromResult(OnServer(state =>
+        {
+            var token = DeviceToken.Base64UrlEncode();
+            foreach (var d in state.Devices.Where(x => x.Token == token))
+            {
+                d.SessionParameters = d.SessionParameters ?? new Dictionary<string, string>();
+                d.SessionParameters[name] = value;
+            }
+            return true;
+        }));
+
+        public virtual Task SetSessionInactivityTimeout(int minutes) => SetSessionParameter("inactivity_timeout", minutes.ToString());
 
         public IDisposable PushNotifications { get; private set; }
         public void SetPushNotifications(IDisposable pushNotifications) => PushNotifications = pushNotifications;

@@ -45,6 +45,7 @@ namespace KeeperSecurity.Authentication
         [DataMember(Name = "username")] public string Username;
         [DataMember(Name = "clone_code")] public string CloneCode;
         [DataMember(Name = "data_key_present")] public bool DataKeyPresent;
+        [DataMember(Name = "session_parameters")] public Dictionary<string, string> SessionParameters;
     }
 
     [DataContract]

@@ -222,6 +222,7 @@ namespace KeeperSecurity.Enterprise
                 return true;
             });
             KeeperEndpoint = msp.KeeperEndpoint;
+            DeviceToken = msp.DeviceToken;
             return Task.CompletedTask;
         }
     }
