@@ -78,8 +78,19 @@ namespace Tests
                         EnterpriseName = bridges.EnterpriseName, AdminAccountName = auth.Username, KeeperHost = auth.Endpoint.Server,
                     },
                 });
-                Assert.True(session.Callback.StatusSent.Wait(TimeSpan.FromSeconds(60)));
+                WaitForQuiet(session);
             }
+        }
+
+        /// Waits for the status the service sends when its sign-in after a change is done, and for
+        /// any earlier one still under way: two sign-ins at once would spend the same clone code.
+        public static void WaitForQuiet(Session session)
+        {
+            Assert.True(session.Callback.StatusSent.Wait(TimeSpan.FromSeconds(60)));
+            do
+            {
+                session.Callback.StatusSent.Reset();
+            } while (session.Callback.StatusSent.Wait(TimeSpan.FromSeconds(3)));
         }
 
         /// The enterprise as the cloud holds it, read through the SDK's loader.
@@ -152,7 +163,7 @@ namespace Tests
             es.LdapAttributes = new[] { new LdapAttribute { Attribute = "EMail", Value = "mail" } };
             session.Callback.StatusSent.Reset();
             session.Service.SetEnterpriseSettings(es);
-            Assert.True(session.Callback.StatusSent.Wait(TimeSpan.FromSeconds(60)));
+            WaitForQuiet(session);
         }
 
         public static void RunCycle(Session session, bool zeroOverride = false)
@@ -209,7 +220,7 @@ namespace Tests
                 es.Domains[0].TeamFilter = "(cn=nobody)";
                 session.Callback.StatusSent.Reset();
                 session.Service.SetEnterpriseSettings(es);
-                Assert.True(session.Callback.StatusSent.Wait(TimeSpan.FromSeconds(60)));
+                WaitForQuiet(session);
 
                 // Only active users are kept by the guard; invited ones are deleted either way.
                 RunCycle(session);
