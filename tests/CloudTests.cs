@@ -271,6 +271,11 @@ namespace Tests
                 Assert.Contains(session.Callback.Progress, x => x.StartsWith("5 "));
                 AcceptInvitation("bob@example.com");
                 AcceptInvitation("dave@example.com");
+                // Active users waiting in teams: the service's statistics send a team approval notification.
+                session.Callback.StatusSent.Reset();
+                session.Service.SetBridgeSettings(session.Service.GetBridgeSettings());
+                WaitForQuiet(session);
+                Assert.Contains(session.Callback.Notifications, x => x.Type == NotificationTypes.team && x.Title == "Team Approvals");
 
                 // The directory changes: a user and an OU go, a group is renamed, a user is locked.
                 try

@@ -89,8 +89,10 @@ namespace Tests
         public void HeartBeat() => HeartBeatSeen.Set();
         public void LogMessage(SeverityLevel severity, string message) { }
         public void Shutdown(int seconds, string reason) => ShutdownSeen.Set();
+        public readonly System.Collections.Concurrent.ConcurrentQueue<Notification> Notifications = new System.Collections.Concurrent.ConcurrentQueue<Notification>();
         public void Refresh(RefreshType mode, object dataObject, string message)
         {
+            if (dataObject is Notification notification) Notifications.Enqueue(notification);
             if (mode != RefreshType.POLLING) return;
             Progress.Enqueue(dataObject + " " + message);
             if (message == "Sleeping") PollingDone.Set();
