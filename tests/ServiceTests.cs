@@ -7,7 +7,10 @@ using System.Security.Cryptography;
 using System.ServiceModel;
 using System.Text;
 using System.Threading;
+using System.Threading.Tasks;
+using System.Linq;
 using BrivaLin;
+using GarleRio.Service;
 using KeeperSecurity.Utils;
 using ZenviFen.DataAccess;
 using Xunit;
@@ -71,6 +74,23 @@ namespace Tests
             var root = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../.."));
             using (var p = Process.Start(new ProcessStartInfo("bash", Path.Combine(root, script)) { UseShellExecute = false }))
                 p.WaitForExit();
+        }
+
+        /// <summary>The console's own client, connected and keyed as its login screen does.</summary>
+        public static ServiceEndpoint Console()
+        {
+            var endpoint = new ServiceEndpoint();
+            using (var cancel = new CancellationTokenSource(TimeSpan.FromSeconds(30)))
+                endpoint.WaitForServiceConnection(cancel.Token).Wait();
+            endpoint.ExchangeSessionKey().Wait();
+            return endpoint;
+        }
+
+        public static void Close(ServiceEndpoint endpoint)
+        {
+            endpoint.Reset();
+            // Mono's netTcp listener can miss a connection made while it is still dropping the last one.
+            Thread.Sleep(1000);
         }
 
         public void Dispose()
@@ -165,44 +185,72 @@ namespace Tests
         }
 
         [Fact]
-        public void EnterpriseSettingsRoundTripWithTheLdapPasswordProtected()
+        public void ConsoleConnectsAndLogsInWithTheLdapPasswordProtected()
         {
-            using (var session = new Session())
+            var console = ServiceFixture.Console();
+            try
             {
-                var settings = session.Service.GetEnterpriseSettings();
-                settings.LDAPHost = "127.0.0.1";
-                settings.LDAPPort = "3389";
-                settings.LDAPUser = "cn=admin,dc=example,dc=com";
-                settings.LDAPPass = session.Encrypt("Pa55-at-rest");
-                settings.IsOpenLDAP = true;
-                settings.PollingInterval = 30;
-                session.Service.SetEnterpriseSettings(settings);
-
-                var back = session.Service.GetEnterpriseSettings();
-                Assert.Equal("127.0.0.1", back.LDAPHost);
-                Assert.Equal("3389", back.LDAPPort);
-                Assert.Equal(30, back.PollingInterval);
-                Assert.NotEqual("Pa55-at-rest", back.LDAPPass);
-                Assert.Equal("Pa55-at-rest", session.Decrypt(back.LDAPPass));
-                var db = File.ReadAllBytes(Path.Combine(ServiceFixture.DataFolder, "ks_enterprise.sqlite"));
-                Assert.DoesNotContain("Pa55-at-rest", Encoding.UTF8.GetString(db));
+                Assert.Equal(ServiceFixture.Address, console.LoadConfigEndpointAddress());
+                Assert.True(console.IsConnected);
+                Assert.Equal(32, console.GetConfigKey().Length);
+                const string dave = "uid=dave,ou=Corp,dc=example,dc=com";
+                var log = new System.Collections.Concurrent.ConcurrentQueue<string>();
+                console.LogMessageEvent += (severity, message) => log.Enqueue(message);
+                Assert.True(console.Login(dave, "dave-pass", "127.0.0.1", "3389", false, false, 0).Result);
+                Assert.False(console.Login(dave, "wrong", "127.0.0.1", "3389", false, false, 0).Result);
+                Assert.True(SpinWait.SpinUntil(() => log.Any(x => x.StartsWith("Login failed for " + dave)), TimeSpan.FromSeconds(10)));
+            }
+            finally
+            {
+                ServiceFixture.Close(console);
             }
         }
 
         [Fact]
-        public void BridgeSettingsAndCredentialsAreStored()
+        public void ConsoleSavesSettingsWithTheLdapPasswordProtected()
         {
-            using (var session = new Session())
+            var console = ServiceFixture.Console();
+            try
             {
-                var treeKey = CryptoUtils.GenerateEncryptionKey();
-                session.Service.SetBridgeSettings(new EntBridgeSettings
+                var status = new ManualResetEventSlim();
+                console.ServiceErrorEvent += _ => status.Set();
+                var settings = console.GetServiceSettings();
+                settings.LDAPHost = "127.0.0.1";
+                settings.LDAPPort = "3389";
+                settings.LDAPUser = "cn=admin,dc=example,dc=com";
+                settings.LDAPPass = "Pa55-at-rest";
+                settings.PollingInterval = 30;
+                console.SetServiceSettings(settings);
+                Assert.True(status.Wait(TimeSpan.FromSeconds(30)));
+
+                var back = console.GetServiceSettings();
+                Assert.Equal("127.0.0.1", back.LDAPHost);
+                Assert.Equal("3389", back.LDAPPort);
+                Assert.Equal(30, back.PollingInterval);
+                Assert.Equal("Pa55-at-rest", back.LDAPPass);
+                var db = File.ReadAllBytes(Path.Combine(ServiceFixture.DataFolder, "ks_enterprise.sqlite"));
+                Assert.DoesNotContain("Pa55-at-rest", Encoding.UTF8.GetString(db));
+            }
+            finally
+            {
+                ServiceFixture.Close(console);
+            }
+        }
+
+        [Fact]
+        public void ConsoleHandsTheBridgeSeatAndCredentialsToTheService()
+        {
+            var console = ServiceFixture.Console();
+            try
+            {
+                console.SetBridgeSettings(new BridgeSettings
                 {
-                    TreeKey = CryptoUtils.EncryptAesV2(treeKey, session.SessionKey),
-                    TransmissionKey = CryptoUtils.EncryptAesV2(CryptoUtils.GenerateEncryptionKey(), session.SessionKey),
-                    Bridge = new EntBridgeSeat { BridgeId = 5, NodeId = 6, EnterpriseName = "Example", NodeName = "Bridge", AdminAccountName = "admin@example.com", KeeperHost = "keepersecurity.com" },
+                    TreeKey = CryptoUtils.GenerateEncryptionKey(),
+                    TransmissionKey = CryptoUtils.GenerateEncryptionKey(),
+                    Bridge = new BridgeSeat { BridgeId = 5, NodeId = 6, EnterpriseName = "Example", NodeName = "Bridge", AdminAccountName = "admin@example.com", KeeperHost = "keepersecurity.com" },
                 });
-                session.Service.SetAdminCredential(new KeeperAdminLoginInfo { UserName = "admin@example.com", KeeperServer = "keepersecurity.com", DeviceToken = "token", DevicePrivateKey = CryptoUtils.EncryptAesV2(new byte[] { 1, 2 }, session.SessionKey) });
-                session.Service.SetProxyCredentials("http://127.0.0.1:3128", "proxy", session.Encrypt("proxy-pass"));
+                console.SetAdminCredential(new KeeperAdminLoginInfo { UserName = "admin@example.com", KeeperServer = "keepersecurity.com", DeviceToken = "token", DevicePrivateKey = new byte[] { 1, 2 } });
+                console.SetProxyCredentials("http://127.0.0.1:3128", "proxy", "proxy-pass");
                 using (var db = new SQLiteConnection("Data Source=" + Path.Combine(ServiceFixture.DataFolder, "ks_enterprise.sqlite") + ";Version=3;Enlist=False;"))
                 {
                     var info = StorageManager.GetAdminLoginInfo(db, out _);
@@ -211,16 +259,18 @@ namespace Tests
                     Assert.Equal(new byte[] { 1, 2 }, info.DevicePrivateKey);
                     Assert.True(StorageManager.GetProxyCredentials(db, out var url, out var user, out var password, out _));
                     Assert.Equal(new[] { "http://127.0.0.1:3128", "proxy", "proxy-pass" }, new[] { url, user, password });
-                    session.Service.DeleteProxyCredentials();
+                    console.DeleteProxyCredentials();
                     StorageManager.GetProxyCredentials(db, out url, out _, out _, out _);
                     Assert.True(string.IsNullOrEmpty(url));
                 }
 
-                var back = session.Service.GetBridgeSettings();
-                Assert.Equal(5, back.Bridge.BridgeId);
-                Assert.Equal(6, back.Bridge.NodeId);
-                Assert.Equal("Example", back.Bridge.EnterpriseName);
-                Assert.Equal("keepersecurity.com", back.Bridge.KeeperHost);
+                var seat = console.GetBridgeSeat();
+                Assert.Equal(new object[] { 5L, 6L, "Example", "Bridge", "keepersecurity.com" }, new object[] { seat.BridgeId, seat.NodeId, seat.EnterpriseName, seat.NodeName, seat.KeeperHost });
+                Assert.Equal(0, console.GetKeeperEntUserCount());
+            }
+            finally
+            {
+                ServiceFixture.Close(console);
             }
         }
 
@@ -236,14 +286,24 @@ namespace Tests
         }
 
         [Fact]
-        public void StopSendsTheShutdownNotice()
+        public void StopSendsTheShutdownNoticeAndTheConsoleReconnects()
         {
-            using (var session = new Session())
-            {
-                _fixture.Stop();
-                Assert.True(session.Callback.ShutdownSeen.Wait(TimeSpan.FromSeconds(15)));
-            }
+            var console = ServiceFixture.Console();
+            var shutdown = new ManualResetEventSlim();
+            console.ShutdownEvent += (seconds, reason) => shutdown.Set();
+            _fixture.Stop();
+            Assert.True(shutdown.Wait(TimeSpan.FromSeconds(15)));
+            console.Reset();
+            using (var cancel = new CancellationTokenSource(TimeSpan.FromSeconds(2)))
+                Assert.ThrowsAny<TaskCanceledException>(() => console.WaitForServiceConnection(cancel.Token).GetAwaiter().GetResult());
+            Assert.False(console.IsConnected);
+
             _fixture.Start();
+            using (var cancel = new CancellationTokenSource(TimeSpan.FromSeconds(30)))
+                console.WaitForServiceConnection(cancel.Token).Wait();
+            console.ExchangeSessionKey().Wait();
+            Assert.Equal(32, console.GetConfigKey().Length);
+            ServiceFixture.Close(console);
         }
     }
 }

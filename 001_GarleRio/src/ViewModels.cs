@@ -14,6 +14,7 @@ using System.Linq;
 using BrivaLin.Data;
 using System.Threading.Tasks;
 using System.Collections.Generic;
+using System.Runtime.CompilerServices;
 
 namespace GarleRio
 {
@@ -26,7 +27,7 @@ namespace GarleRio
         public event PropertyChangedEventHandler PropertyChanged;
         public virtual void Dispose()
         { }
-        public void OnPropertyChanged(string propertyName)
+        public void OnPropertyChanged([CallerMemberName] string propertyName = null)
         {
             if (PropertyChanged != null)
                 PropertyChanged(this, new PropertyChangedEventArgs(propertyName));

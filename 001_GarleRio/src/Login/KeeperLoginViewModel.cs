@@ -1,7 +1,5 @@
 using GarleRio.Controls;
-using GarleRio.Glue;
 using GarleRio.Service;
-using GarleRio.Setup.BridgeSetup;
 using GarleRio.UI;
 using BrivaLin.Api;
 using BrivaLin.Data;

@@ -74,7 +74,7 @@ namespace GarleRio.Login
     [DataContract]
     class LocalSettings
     {
-        private static readonly string LocalSettingsFileName = System.IO.Path.Combine(Settings.BridgeDataFolder, "KeeperLocalSettings.json");
+        private static readonly string LocalSettingsFileName = System.IO.Path.Combine(BrivaLin.Settings.BridgeDataFolder, "KeeperLocalSettings.json");
 
         public LocalSettings()
         {

@@ -1,5 +1,4 @@
 using GarleRio.Service;
-using GarleRio.Setup.BridgeSetup;
 using BrivaLin;
 using BrivaLin.Api;
 using BrivaLin.Data;

@@ -4,6 +4,7 @@ namespace GarleRio.Settings
     {
         Unknown,
         SaveRequired,
+        NotCurrent,
         Current
     }
 }

@@ -37,5 +37,15 @@ namespace GarleRio.Settings
             // Changes only the in-memory value. Nothing here writes it back to the saved setting.
             IsMenuExpanded = !IsMenuExpanded;
         }
+
+        void PasswordBox_PasswordChanged(object sender, RoutedEventArgs e)
+        {
+            // PasswordBox.Password cannot be bound, so the connection page's password is copied
+            // to its view model here.
+            if (sender is PasswordBox box && box.DataContext is Controls.IPassword page)
+            {
+                page.Password = box.Password;
+            }
+        }
     }
 }
