@@ -62,22 +62,18 @@ namespace Tests
                 auth.SetSessionParameter("persistent_login", "1").Wait();
                 auth.SetSessionInactivityTimeout(2880).Wait();
 
+                // The console's own client hands them over; the service then signs in on its own and
+                // sends its status to every session.
                 var info = storage.ToAdminLoginInfo();
                 info.McEnterpriseId = managedCompanyId;
-                info.DevicePrivateKey = CryptoUtils.EncryptAesV2(info.DevicePrivateKey, session.SessionKey);
-                session.Service.SetAdminCredential(info);
-                // The service then signs in on its own and sends its status; wait for that.
+                settings.Bridge.EnterpriseName = bridges.EnterpriseName;
+                settings.Bridge.AdminAccountName = auth.Username;
+                settings.Bridge.KeeperHost = auth.Endpoint.Server;
+                var console = ServiceFixture.Console();
                 session.Callback.StatusSent.Reset();
-                session.Service.SetBridgeSettings(new EntBridgeSettings
-                {
-                    TreeKey = CryptoUtils.EncryptAesV2(settings.TreeKey, session.SessionKey),
-                    TransmissionKey = CryptoUtils.EncryptAesV2(settings.TransmissionKey, session.SessionKey),
-                    Bridge = new EntBridgeSeat
-                    {
-                        BridgeId = settings.Bridge.BridgeId, NodeId = settings.Bridge.NodeId, NodeName = settings.Bridge.NodeName,
-                        EnterpriseName = bridges.EnterpriseName, AdminAccountName = auth.Username, KeeperHost = auth.Endpoint.Server,
-                    },
-                });
+                console.SetAdminCredential(info);
+                console.SetBridgeSettings(settings);
+                ServiceFixture.Close(console);
                 WaitForQuiet(session);
             }
         }
@@ -171,6 +167,36 @@ namespace Tests
             session.Callback.PollingDone.Reset();
             session.Service.RunCycle(zeroOverride);
             Assert.True(session.Callback.PollingDone.Wait(TimeSpan.FromSeconds(120)));
+        }
+
+        [Fact]
+        public void ConsolePublishRunsACycleAndFollowsItsProgress()
+        {
+            using (var session = new Session())
+            {
+                Register(session);
+                ConfigureDirectory(session);
+                var console = ServiceFixture.Console();
+                try
+                {
+                    var progress = new System.Collections.Concurrent.ConcurrentQueue<string>();
+                    var sleeping = new ManualResetEventSlim();
+                    console.RefreshEvent += (mode, data, message) =>
+                    {
+                        if (mode != RefreshType.Polling) return;
+                        progress.Enqueue(data + " " + message);
+                        if (message == "Sleeping") sleeping.Set();
+                    };
+                    console.RunCycle(false);
+                    Assert.True(sleeping.Wait(TimeSpan.FromSeconds(120)));
+                    Assert.Equal("0 Start", progress.First());
+                    Assert.Equal(3, console.GetKeeperEntUserCount());
+                }
+                finally
+                {
+                    ServiceFixture.Close(console);
+                }
+            }
         }
 
         [Fact]

@@ -32,6 +32,21 @@ namespace Tests
         }
 
         [Fact]
+        public void ConsoleDomainListMergesTheSavedEntriesWithTheDirectory()
+        {
+            var settings = Settings();
+            settings.Domains[0].UserFilter = "(uid=bob)";
+            settings.Domains.Add(new KSDomain(true) { DomainGuid = "gone", DomainName = "old.example.com" });
+            var checkedDomains = new System.Collections.Generic.Dictionary<string, string>();
+            var domain = Assert.Single(GarleRio.SettingsExtensions.LoadDomainList(settings, errors => checkedDomains = errors));
+            Assert.Equal(settings.Domains[0].DomainGuid, domain.DomainGuid);
+            Assert.Equal("(uid=bob)", domain.UserFilter);
+            Assert.Equal("(cn=Engineers)", domain.RoleFilter);
+            // In LDAP mode no bind check runs: the callback gets null at once.
+            Assert.Null(checkedDomains);
+        }
+
+        [Fact]
         public void UserQueryPagesThroughMoreEntriesThanOnePage()
         {
             var ldif = new System.Text.StringBuilder("dn: ou=Bulk,dc=example,dc=com\nobjectClass: organizationalUnit\nou: Bulk\n\n");
