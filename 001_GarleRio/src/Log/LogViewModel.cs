@@ -1,10 +1,10 @@
 /*
  * Collects log messages into an observable list that the log window binds to. Messages arrive from
- * the static KeeperEndpoint event and, when bridge config has Debug on, from System.Diagnostics
+ * the shared KeeperEndpoint's event and, when bridge config has Debug on, from System.Diagnostics
  * trace output. Each message is queued to the UI dispatcher before being appended, so callers on
  * any thread may use OnLogMessage. The clear and export commands require a non-empty list; export
  * writes a three-column CSV to a path chosen in a save dialog. Dispose must be called to unhook
- * the static event and remove the global trace listener, because both otherwise keep this view
+ * the endpoint's event and remove the global trace listener, because both otherwise keep this view
  * model referenced.
  */
 using System.Collections.ObjectModel;
@@ -31,7 +31,7 @@ namespace GarleRio.Log
         {
             LogItems = new ObservableCollection<LogItem>();
 
-            // The static event holds a reference to this instance until Dispose unsubscribes.
+            // The shared endpoint's event holds a reference to this instance until Dispose unsubscribes.
             KeeperEndpoint.LogMessageEvent += OnLogMessage;
             // HasLogItems is the CanExecute check for both commands, so clear and export are
             // offered only while the list has items.
@@ -116,7 +116,7 @@ namespace GarleRio.Log
 
         public override void Dispose()
         {
-            // The static event is unhooked and the trace listener disposed before base disposal
+            // The endpoint's event is unhooked and the trace listener disposed before base disposal
             // runs.
             KeeperEndpoint.LogMessageEvent -= OnLogMessage;
             _traceListener?.Dispose();
