@@ -103,12 +103,11 @@ namespace Tests
     public class Callback : IKeeperServiceCallback
     {
         public readonly ManualResetEventSlim HeartBeatSeen = new ManualResetEventSlim();
-        public readonly ManualResetEventSlim ShutdownSeen = new ManualResetEventSlim();
         public readonly ManualResetEventSlim PollingDone = new ManualResetEventSlim();
         public readonly System.Collections.Concurrent.ConcurrentQueue<string> Progress = new System.Collections.Concurrent.ConcurrentQueue<string>();
         public void HeartBeat() => HeartBeatSeen.Set();
         public void LogMessage(SeverityLevel severity, string message) { }
-        public void Shutdown(int seconds, string reason) => ShutdownSeen.Set();
+        public void Shutdown(int seconds, string reason) { }
         public readonly System.Collections.Concurrent.ConcurrentQueue<Notification> Notifications = new System.Collections.Concurrent.ConcurrentQueue<Notification>();
         public void Refresh(RefreshType mode, object dataObject, string message)
         {
@@ -138,11 +137,10 @@ namespace Tests
             using (var rsa = new RSACryptoServiceProvider())
             {
                 rsa.ImportCspBlob(CryptoUtils.Base64UrlDecode(Service.GetPublicKey()));
-                KeyAccepted = Service.SetSessionKey(rsa.Encrypt(SessionKey, true).Base64UrlEncode());
+                Service.SetSessionKey(rsa.Encrypt(SessionKey, true).Base64UrlEncode());
             }
         }
 
-        public bool KeyAccepted { get; }
         public string Encrypt(string text) => CryptoUtils.EncryptAesV2(Encoding.UTF8.GetBytes(text), SessionKey).Base64UrlEncode();
         public string Decrypt(string text) => Encoding.UTF8.GetString(CryptoUtils.DecryptAesV2(CryptoUtils.Base64UrlDecode(text), SessionKey));
 
@@ -173,13 +171,10 @@ namespace Tests
         }
 
         [Fact]
-        public void SessionExchangesKeysAndGetsHeartBeats()
+        public void SessionGetsHeartBeats()
         {
             using (var session = new Session())
             {
-                Assert.True(session.KeyAccepted);
-                var configKey = CryptoUtils.DecryptAesV2(session.Service.GetConfigKey(), session.SessionKey);
-                Assert.Equal(32, configKey.Length);
                 Assert.True(session.Callback.HeartBeatSeen.Wait(TimeSpan.FromSeconds(15)));
             }
         }

@@ -26,7 +26,7 @@ namespace GarleRio.Service
         /// <summary>
         /// The name of the client endpoint in app.config, whose address is the default.
         /// </summary>
-        public const string EndpointName = "KeeperService";
+        private const string EndpointName = "KeeperService";
 
         private KeeperServiceClient _client;
         private byte[] _sessionKey;
