@@ -150,7 +150,7 @@ namespace Tests
         {
             var es = session.Service.GetEnterpriseSettings();
             es.LDAPHost = "127.0.0.1";
-            es.LDAPPort = "3389";
+            es.LDAPPort = "389";
             es.LDAPSSL = false;
             es.IsOpenLDAP = true;
             es.LDAPUser = "cn=admin,dc=example,dc=com";

@@ -13,7 +13,7 @@ namespace Tests
         {
             var settings = new ServiceSettings
             {
-                LDAPHost = "127.0.0.1", LDAPPort = "3389", IsOpenLDAP = true, LDAPSSL = false,
+                LDAPHost = "127.0.0.1", LDAPPort = "389", IsOpenLDAP = true, LDAPSSL = false,
                 LDAPUser = "cn=admin,dc=example,dc=com", LDAPPass = "secret",
             };
             settings.ADAttributes.Add(new LdapAttribute { Attribute = "EMail", Value = "mail" });
@@ -69,7 +69,7 @@ namespace Tests
 
         public static void Ldap(string tool, string input, params string[] args)
         {
-            var psi = new System.Diagnostics.ProcessStartInfo(tool, "-x -H ldap://127.0.0.1:3389 -D cn=admin,dc=example,dc=com -w secret " + string.Join(" ", args.Select(a => "\"" + a + "\"")))
+            var psi = new System.Diagnostics.ProcessStartInfo(tool, "-x -H ldap://127.0.0.1:389 -D cn=admin,dc=example,dc=com -w secret " + string.Join(" ", args.Select(a => "\"" + a + "\"")))
             {
                 UseShellExecute = false, RedirectStandardInput = true, RedirectStandardOutput = true,
             };
@@ -134,11 +134,11 @@ namespace Tests
                 Assert.Contains(saved.QueryADTree().ResultList.Cast<TreeNode>(), x => x.Name == "Backend");
 
                 const string dave = "uid=dave,ou=Corp,dc=example,dc=com";
-                Assert.True(session.Service.Login(dave, session.Encrypt("dave-pass"), "127.0.0.1", "3389", false, false, 0));
-                Assert.False(session.Service.Login(dave, session.Encrypt("wrong"), "127.0.0.1", "3389", false, false, 0));
-                Assert.False(session.Service.Login("uid=alice,ou=Sales,ou=Corp,dc=example,dc=com", session.Encrypt("alice-pass"), "127.0.0.1", "3389", false, false, 0));
-                Assert.False(session.Service.Login(dave, session.Encrypt("dave-pass"), "localhost", "3389", false, false, 0));
-                session.Service.Login(dave, session.Encrypt("dave-pass"), "127.0.0.1", "3389", false, false, 0);
+                Assert.True(session.Service.Login(dave, session.Encrypt("dave-pass"), "127.0.0.1", "", false, false, 0));
+                Assert.False(session.Service.Login(dave, session.Encrypt("wrong"), "127.0.0.1", "", false, false, 0));
+                Assert.False(session.Service.Login("uid=alice,ou=Sales,ou=Corp,dc=example,dc=com", session.Encrypt("alice-pass"), "127.0.0.1", "", false, false, 0));
+                Assert.False(session.Service.Login(dave, session.Encrypt("dave-pass"), "localhost", "", false, false, 0));
+                session.Service.Login(dave, session.Encrypt("dave-pass"), "127.0.0.1", "", false, false, 0);
 
                 Assert.True(WaitForStatus(session, s => !s.HasFlag(ServiceErrorType.ADOFFLINE) && !s.HasFlag(ServiceErrorType.ADLOGIN)));
 

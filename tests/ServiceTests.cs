@@ -191,8 +191,8 @@ namespace Tests
                 const string dave = "uid=dave,ou=Corp,dc=example,dc=com";
                 var log = new System.Collections.Concurrent.ConcurrentQueue<string>();
                 console.LogMessageEvent += (severity, message) => log.Enqueue(message);
-                Assert.True(console.Login(dave, "dave-pass", "127.0.0.1", "3389", false, false, 0).Result);
-                Assert.False(console.Login(dave, "wrong", "127.0.0.1", "3389", false, false, 0).Result);
+                Assert.True(console.Login(dave, "dave-pass", "127.0.0.1", "", false, false, 0).Result);
+                Assert.False(console.Login(dave, "wrong", "127.0.0.1", "", false, false, 0).Result);
                 Assert.True(SpinWait.SpinUntil(() => log.Any(x => x.StartsWith("Login failed for " + dave)), TimeSpan.FromSeconds(10)));
             }
             finally
@@ -211,7 +211,7 @@ namespace Tests
                 console.ServiceErrorEvent += _ => status.Set();
                 var settings = console.GetServiceSettings();
                 settings.LDAPHost = "127.0.0.1";
-                settings.LDAPPort = "3389";
+                settings.LDAPPort = "389";
                 settings.LDAPUser = "cn=admin,dc=example,dc=com";
                 settings.LDAPPass = "Pa55-at-rest";
                 settings.PollingInterval = 30;
@@ -220,7 +220,7 @@ namespace Tests
 
                 var back = console.GetServiceSettings();
                 Assert.Equal("127.0.0.1", back.LDAPHost);
-                Assert.Equal("3389", back.LDAPPort);
+                Assert.Equal("389", back.LDAPPort);
                 Assert.Equal(30, back.PollingInterval);
                 Assert.Equal("Pa55-at-rest", back.LDAPPass);
                 var db = File.ReadAllBytes(Path.Combine(ServiceFixture.DataFolder, "ks_enterprise.sqlite"));

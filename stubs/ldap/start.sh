@@ -1,9 +1,9 @@
 #!/usr/bin/env bash
-# Starts the test directory server on 127.0.0.1:${LDAP_PORT:-3389} and loads seed.ldif.
+# Starts the test directory server on 127.0.0.1:${LDAP_PORT:-389} and loads seed.ldif.
 set -euo pipefail
 here=$(cd "$(dirname "$0")" && pwd)
 dir=${LDAP_DIR:-/tmp/security-ldap}
-port=${LDAP_PORT:-3389}
+port=${LDAP_PORT:-389}
 "$here/stop.sh" || true
 rm -rf "$dir"; mkdir -p "$dir/data"
 sed "s#@DIR@#$dir#g" "$here/slapd.conf.in" > "$dir/slapd.conf"
