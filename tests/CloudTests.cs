@@ -24,11 +24,11 @@ namespace Tests
     {
         public const string Admin = "admin@example.com";
 
-        public static AuthSync LoginAdmin(IConfigurationStorage storage)
+        public static AuthSync SignIn(IConfigurationStorage storage, string username = Admin, string password = "Admin-Pa55")
         {
             var auth = new AuthSync(storage, new KeeperEndpoint(storage, ApiSites.Instance.DefaultHost)) { ResumeSession = true };
-            auth.Login(Admin).Wait();
-            ((PasswordStep)auth.Step).VerifyPassword("Admin-Pa55").Wait();
+            auth.Login(username).Wait();
+            ((PasswordStep)auth.Step).VerifyPassword(password).Wait();
             return auth;
         }
 
@@ -37,7 +37,7 @@ namespace Tests
         {
             File.Delete(Path.Combine(ServiceFixture.DataFolder, "cloud-state.json"));
             var storage = new InMemoryConfigurationStorage();
-            using (var msp = LoginAdmin(storage))
+            using (var msp = SignIn(storage))
             {
                 AuthCommon auth = msp;
                 if (managedCompanyId > 0)
@@ -99,7 +99,7 @@ namespace Tests
 
             public Snapshot(int managedCompanyId = 0)
             {
-                using (var auth = LoginAdmin(new InMemoryConfigurationStorage()))
+                using (var auth = SignIn(new InMemoryConfigurationStorage()))
                 {
                     var loader = new EnterpriseLoader(auth, Data, Roles, Queued, new ManagedCompanyData());
                     loader.Load().Wait();
@@ -170,6 +170,22 @@ namespace Tests
         }
 
         [Fact]
+        public void OnlyAnAdministratorMayRegisterTheBridge()
+        {
+            File.Delete(Path.Combine(ServiceFixture.DataFolder, "cloud-state.json"));
+            const long bridgeNode = 22767621636098;
+            using (var user = SignIn(new InMemoryConfigurationStorage(), "user@example.com", "User-Pa55"))
+            using (var admin = SignIn(new InMemoryConfigurationStorage()))
+            {
+                Assert.True(user.IsAuthenticated());
+                Assert.False(user.AuthContext.IsEnterpriseAdmin);
+                Assert.False(user.CheckPrivileges(bridgeNode, new[] { "manage_teams" }).Result.Privileges.Single(x => x.Key == "manage_teams").Permitted);
+                Assert.True(admin.AuthContext.IsEnterpriseAdmin);
+                Assert.True(admin.CheckPrivileges(bridgeNode, new[] { "manage_teams" }).Result.Privileges.Single(x => x.Key == "manage_teams").Permitted);
+            }
+        }
+
+        [Fact]
         public void ConsolePublishRunsACycleAndFollowsItsProgress()
         {
             using (var session = new Session())
@@ -206,7 +222,7 @@ namespace Tests
             {
                 Register(session);
                 long domainNode, corpNode;
-                using (var auth = LoginAdmin(new InMemoryConfigurationStorage()))
+                using (var auth = SignIn(new InMemoryConfigurationStorage()))
                 {
                     var loader = new EnterpriseLoader(auth, new EnterpriseData());
                     loader.Load().Wait();

@@ -162,7 +162,7 @@ namespace KeeperSecurity.Authentication
                 DataKey = CryptoUtils.Base64UrlDecode(account.DataKey),
                 PrivateRsaKey = CryptoUtils.LoadRsaPrivateKey(CryptoUtils.Base64UrlDecode(account.RsaPrivate)),
                 PrivateEcKey = CryptoUtils.LoadEcPrivateKey(CryptoUtils.Base64UrlDecode(account.EcPrivate)),
-                IsEnterpriseAdmin = true,
+                IsEnterpriseAdmin = account.IsAdmin,
             };
         }
 

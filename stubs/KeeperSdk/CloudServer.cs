@@ -173,7 +173,7 @@ namespace KeeperSecurity.Authentication
                 }
                 case "check_privileges":
                 {
-                    var isAdmin = state.Accounts.Any(x => x.Username == username && x.EnterpriseId == enterpriseId)
+                    var isAdmin = state.Accounts.Any(x => x.Username == username && x.EnterpriseId == enterpriseId && x.IsAdmin)
                         || state.Enterprises.Any(x => x.Id == enterpriseId && x.ParentId > 0);
                     var privileges = rq.Element("privileges")?.Elements().Select(x => Obj("privilege", x.Value, "permitted", isAdmin)).ToList();
                     return Success("privileges", privileges ?? new List<XElement>());

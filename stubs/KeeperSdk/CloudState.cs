@@ -31,6 +31,7 @@ namespace KeeperSecurity.Authentication
         [DataMember(Name = "username")] public string Username;
         [DataMember(Name = "password")] public string Password;
         [DataMember(Name = "enterprise_id")] public int EnterpriseId;
+        [DataMember(Name = "is_admin")] public bool IsAdmin;
         [DataMember(Name = "data_key")] public string DataKey;
         [DataMember(Name = "rsa_private")] public string RsaPrivate;
         [DataMember(Name = "rsa_public")] public string RsaPublic;
