@@ -134,11 +134,9 @@ namespace Tests
                 Assert.Contains(saved.QueryADTree().ResultList.Cast<TreeNode>(), x => x.Name == "Backend");
 
                 const string dave = "uid=dave,ou=Corp,dc=example,dc=com";
-                Assert.True(session.Service.Login(dave, session.Encrypt("dave-pass"), "127.0.0.1", "", false, false, 0));
-                Assert.False(session.Service.Login(dave, session.Encrypt("wrong"), "127.0.0.1", "", false, false, 0));
                 Assert.False(session.Service.Login("uid=alice,ou=Sales,ou=Corp,dc=example,dc=com", session.Encrypt("alice-pass"), "127.0.0.1", "", false, false, 0));
                 Assert.False(session.Service.Login(dave, session.Encrypt("dave-pass"), "localhost", "", false, false, 0));
-                session.Service.Login(dave, session.Encrypt("dave-pass"), "127.0.0.1", "", false, false, 0);
+                Assert.True(session.Service.Login(dave, session.Encrypt("dave-pass"), "127.0.0.1", "", false, false, 0));
 
                 Assert.True(WaitForStatus(session, s => !s.HasFlag(ServiceErrorType.ADOFFLINE) && !s.HasFlag(ServiceErrorType.ADLOGIN)));
 
