@@ -76,13 +76,16 @@ namespace Tests
                 p.WaitForExit();
         }
 
-        /// <summary>The console's own client, connected and keyed as its login screen does.</summary>
-        public static ServiceEndpoint Console()
+        public const string Dave = "uid=dave,ou=Corp,dc=example,dc=com";
+
+        /// <summary>The console's own client, connected, keyed and logged in as its login screen does.</summary>
+        public static ServiceEndpoint Console(bool login = true)
         {
             var endpoint = new ServiceEndpoint();
             using (var cancel = new CancellationTokenSource(TimeSpan.FromSeconds(30)))
                 endpoint.WaitForServiceConnection(cancel.Token).Wait();
             endpoint.ExchangeSessionKey().Wait();
+            if (login) Assert.True(endpoint.Login(Dave, "dave-pass", "127.0.0.1", "", false, false, 0).Result);
             return endpoint;
         }
 
@@ -139,6 +142,7 @@ namespace Tests
                 rsa.ImportCspBlob(CryptoUtils.Base64UrlDecode(Service.GetPublicKey()));
                 Service.SetSessionKey(rsa.Encrypt(SessionKey, true).Base64UrlEncode());
             }
+            Assert.True(Service.Login(ServiceFixture.Dave, Encrypt("dave-pass"), "127.0.0.1", "", false, false, 0));
         }
 
         public string Encrypt(string text) => CryptoUtils.EncryptAesV2(Encoding.UTF8.GetBytes(text), SessionKey).Base64UrlEncode();
@@ -182,18 +186,21 @@ namespace Tests
         [Fact]
         public void ConsoleConnectsAndLogsInWithTheLdapPasswordProtected()
         {
-            var console = ServiceFixture.Console();
+            var console = ServiceFixture.Console(false);
             try
             {
                 Assert.Equal(ServiceFixture.Address, console.LoadConfigEndpointAddress());
                 Assert.True(console.IsConnected);
-                Assert.Equal(32, console.GetConfigKey().Length);
-                const string dave = "uid=dave,ou=Corp,dc=example,dc=com";
+                const string dave = ServiceFixture.Dave;
                 var log = new System.Collections.Concurrent.ConcurrentQueue<string>();
                 console.LogMessageEvent += (severity, message) => log.Enqueue(message);
-                Assert.True(console.Login(dave, "dave-pass", "127.0.0.1", "", false, false, 0).Result);
+                // A session is refused the settings until its directory administrator logs in.
+                Assert.ThrowsAny<FaultException>(() => console.GetConfigKey());
                 Assert.False(console.Login(dave, "wrong", "127.0.0.1", "", false, false, 0).Result);
+                Assert.ThrowsAny<FaultException>(() => console.GetConfigKey());
                 Assert.True(SpinWait.SpinUntil(() => log.Any(x => x.StartsWith("Login failed for " + dave)), TimeSpan.FromSeconds(10)));
+                Assert.True(console.Login(dave, "dave-pass", "127.0.0.1", "", false, false, 0).Result);
+                Assert.Equal(32, console.GetConfigKey().Length);
             }
             finally
             {
@@ -297,6 +304,7 @@ namespace Tests
             using (var cancel = new CancellationTokenSource(TimeSpan.FromSeconds(30)))
                 console.WaitForServiceConnection(cancel.Token).Wait();
             console.ExchangeSessionKey().Wait();
+            Assert.True(console.Login(ServiceFixture.Dave, "dave-pass", "127.0.0.1", "", false, false, 0).Result);
             Assert.Equal(32, console.GetConfigKey().Length);
             ServiceFixture.Close(console);
         }

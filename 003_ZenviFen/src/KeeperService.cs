@@ -127,7 +127,7 @@ namespace ZenviFen
             Callbacks.TryAdd(id, callback);
             lock (Sessions)
             {
-                Sessions.Add(id);
+                Sessions.Remove(id);
             }
 
             if (HeartBeatTimer == null)
@@ -156,10 +156,6 @@ namespace ZenviFen
             var id = OperationContext.Current.SessionId;
             if (App != null)
             {
-                lock (Sessions)
-                {
-                    Sessions.Add(id);
-                }
                 if (SessionKeys.TryGetValue(id, out var aesKey))
                 {
                     try
@@ -173,7 +169,15 @@ namespace ZenviFen
                     }
                 }
 
-                return App.Login(user, pass, LdapServer, LdapPort, ssl, useGC, sslCertErrors);
+                var loggedIn = App.Login(user, pass, LdapServer, LdapPort, ssl, useGC, sslCertErrors);
+                if (loggedIn)
+                {
+                    lock (Sessions)
+                    {
+                        Sessions.Add(id);
+                    }
+                }
+                return loggedIn;
             }
             throw new FaultException("App is not set", new FaultCode("AppFault"));
         }
