@@ -71,6 +71,13 @@ namespace Tests
         }
 
         [Fact]
+        public void SettingsThatCannotBeWrittenAreReported()
+        {
+            using (var cmd = new SQLiteCommand("DROP TABLE service_settings", _db)) cmd.ExecuteNonQuery();
+            Assert.ThrowsAny<Exception>(() => StorageManager.WriteServiceSettings(new BrivaLin.ServiceSettings(), _db));
+        }
+
+        [Fact]
         public void AppVersionParsesThreeParts()
         {
             Assert.Equal("14.3.2", new AppVersion("14.3.2.1").ToString());

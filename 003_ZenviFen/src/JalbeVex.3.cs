@@ -80,7 +80,7 @@ namespace ZenviFen
             if (dbStatus == StorageManager.DbStatus.ready)
             {
                 WriteLog("Reading Service Settings...", "", EventLogEntryType.Information);
-                _svcSettings = new ServiceSettings(StorageManager.GetSvcSettings(DbConnection, out var error));
+                _svcSettings = StorageManager.GetSvcSettings(DbConnection, out var error) is BrivaLin.Service.IServiceSettings svcSettings ? new ServiceSettings(svcSettings) : null;
                 if (_svcSettings != null)
                 {
                     
@@ -131,17 +131,16 @@ namespace ZenviFen
                         {
                             AuthorizeADPrinciple();
                             KEEPEROFFLINE = true;
-                            var endpoint = await GetBridgeEndpoint();
+                            using var endpoint = await GetBridgeEndpoint();
                             if (endpoint != null)
                             {
                                 await ReloadKeeperStatistics(endpoint);
-                                endpoint.Dispose();
                                 KEEPEROFFLINE = false;
                             }
                         }
-                        catch (Exception)
+                        catch (Exception ex)
                         {
-
+                            WriteLog("Keeper connection at start failed: " + ex.Message, "local_failure", EventLogEntryType.Error);
                         }
                         finally
                         {
@@ -240,9 +239,9 @@ namespace ZenviFen
         {
             WriteLog("Communication error, Communication Host Faulted!", "local_failure", EventLogEntryType.Error);
             WriteLog("Closing faulted port...", "local_failure", EventLogEntryType.Error);
-            if (_communicationsHost.State == CommunicationState.Opened)
+            if (_communicationsHost.State == CommunicationState.Faulted)
             {
-                _communicationsHost.Close();
+                _communicationsHost.Abort();
             }
         }
 
@@ -257,6 +256,13 @@ namespace ZenviFen
                     WriteLog("Service is not stopping, unexpected communication close!", "local_failure", EventLogEntryType.Error);
                     Thread.Sleep(30 * 1000);
                     WriteLog($"Attempting to recover communication, Retry({_comRetry} of {MaxRetries})", string.Empty, EventLogEntryType.Information);
+                    // A closed host cannot be opened again: a new one takes its place.
+                    var host = new ServiceHost(typeof(KeeperService));
+                    host.Opened += CommunicationsHost_Opened;
+                    host.Closed += CommunicationsHost_Closed;
+                    host.Faulted += CommunicationsHost_Faulted;
+                    foreach (var endpoint in host.Description.Endpoints) KnownTypesSerializerBehavior.Apply(endpoint.Contract);
+                    _communicationsHost = host;
                     StartCommunicationListeners();
                 }
                 else

@@ -569,18 +569,17 @@ namespace ZenviFen
                         try
                         {
                             KEEPEROFFLINE = true;
-                            var endpoint = await GetBridgeEndpoint();
+                            using var endpoint = await GetBridgeEndpoint();
 
                             if (endpoint != null)
                             {
                                 await ReloadKeeperStatistics(endpoint);
-                                endpoint.Dispose();
                                 KEEPEROFFLINE = false;
                             }
                         }
-                        catch (Exception)
+                        catch (Exception ex)
                         {
-                            // ignored
+                            WriteLog("Keeper connection after the bridge settings failed: " + ex.Message, "local_failure", EventLogEntryType.Error);
                         }
                         finally
                         {

@@ -465,7 +465,7 @@ namespace ZenviFen
                         }
                     }
 
-                    if (rs.Results.Count + 8 < commands.Count)
+                    if (rs.Results.Count < commands.Count)
                     {
                         WriteLog("Team sync was canceled. Please fix errors and run sync again.", "", EventLogEntryType.Warning);
                     }

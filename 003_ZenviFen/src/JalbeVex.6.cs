@@ -267,10 +267,11 @@ namespace ZenviFen
                         while (q.Count > 0)
                         {
                             var id = q.Dequeue();
-                            if (keeperUsers.TryGetValue(id, out var ku))
+                            if (!matchedUsers.Contains(id) && keeperUsers.TryGetValue(id, out var ku))
                             {
                                 ktu.KSID = ku.EnterpriseUserId;
                                 matchedUsers.Add(ku.EnterpriseUserId);
+                                break;
                             }
                         }
                     }
@@ -289,7 +290,7 @@ namespace ZenviFen
                 if (string.IsNullOrEmpty(adUser.Email))
                 {
                     failedUserGuids.Add(adUser.ADGUID);
-                    if (failedUserGuids.Count < 10)
+                    if (failedUserGuids.Count <= 10)
                     {
                         WriteLog($"User \"{adUser.DNPath}\" does not have Email address.", "", System.Diagnostics.EventLogEntryType.Warning, false);
                     }
@@ -298,7 +299,7 @@ namespace ZenviFen
                 else if (!emailVerifier.IsValid(adUser.Email))
                 {
                     failedUserGuids.Add(adUser.ADGUID);
-                    if (failedUserGuids.Count < 10)
+                    if (failedUserGuids.Count <= 10)
                     {
                         WriteLog($"User \"{adUser.DNPath}\" has invalid Email address: {adUser.Email}", "", System.Diagnostics.EventLogEntryType.Warning, false);
                     }
@@ -541,7 +542,7 @@ namespace ZenviFen
                             WriteLog($"User \"{user.Email}\" Keeper Sync Error ({rs.resultCode}): {rs.message}.", "", System.Diagnostics.EventLogEntryType.Warning);
                         }
                     }
-                    if (res.Results.Count + 8 < commands.Count)
+                    if (res.Results.Count < commands.Count)
                     {
                         WriteLog("User sync has been canceled. Please fix errors and run sync again.", "", System.Diagnostics.EventLogEntryType.Warning);
                     }

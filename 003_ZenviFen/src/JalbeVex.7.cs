@@ -146,7 +146,7 @@ namespace ZenviFen
 			if (!rs.IsSuccess)
 			{
 				WriteLog("User Delete Failed (" + rs.resultCode + "): " + rs.message, "ad_query_failure", EventLogEntryType.Error);
-				return lockedUsers;
+				return Enumerable.Empty<long>();
 			}
 
 			// check results
@@ -199,6 +199,11 @@ namespace ZenviFen
                     throw new KeeperCanceled();
                 }
             }
+            catch (Exception)
+            {
+                auth.Dispose();
+                throw;
+            }
             finally
             {
                 var bConfig = storage.Get();
@@ -225,25 +230,31 @@ namespace ZenviFen
             auth.SetPushNotifications(null);
             if (loginInfo.McEnterpriseId > 0)
             {
-                var mcData = new ManagedCompanyData();
-                var enterpriseLoader = new EnterpriseLoader(auth, mcData);
-                await enterpriseLoader.Load();
-                
-                EnterpriseManagedCompany mc = null;
-                if (mcData.ManagedCompanies != null)
+                try
                 {
-                    mc = mcData.ManagedCompanies.FirstOrDefault(x => x.EnterpriseId == loginInfo.McEnterpriseId);
-                }
+                    var mcData = new ManagedCompanyData();
+                    var enterpriseLoader = new EnterpriseLoader(auth, mcData);
+                    await enterpriseLoader.Load();
 
-                if (mc == null)
+                    EnterpriseManagedCompany mc = null;
+                    if (mcData.ManagedCompanies != null)
+                    {
+                        mc = mcData.ManagedCompanies.FirstOrDefault(x => x.EnterpriseId == loginInfo.McEnterpriseId);
+                    }
+
+                    if (mc == null)
+                    {
+                        throw new Exception($"Managed company {loginInfo.McEnterpriseId} not found.");
+                    }
+
+                    var mcLogin = new ManagedCompanyAuth();
+                    await mcLogin.LoginToManagedCompany(enterpriseLoader, loginInfo.McEnterpriseId);
+                    return mcLogin;
+                }
+                finally
                 {
-                    throw new Exception($"Managed company {loginInfo.McEnterpriseId} not found.");
+                    auth.Dispose();
                 }
-
-                var mcLogin = new ManagedCompanyAuth();
-                await mcLogin.LoginToManagedCompany(enterpriseLoader, loginInfo.McEnterpriseId);
-                auth.Dispose();
-                return mcLogin;
             }
             
             return auth;

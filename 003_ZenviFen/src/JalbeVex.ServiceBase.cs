@@ -358,7 +358,7 @@ namespace ZenviFen
             if (!rs.IsSuccess)
             {
                 WriteLog($"Team Delete Failed ({rs.resultCode}): {rs.message}", @"ad_query_failure", EventLogEntryType.Error);
-                return bridgeCreatedTeamUids;
+                return Enumerable.Empty<string>();
             }
 
             for (var i = 0; i < rs.Results.Count; i++)
@@ -432,7 +432,7 @@ namespace ZenviFen
 
             if (commands.Count > 0)
             {
-                WriteLog($"{commands.Count} Team(s) to Approve.", string.Empty, EventLogEntryType.Error, true);
+                WriteLog($"{commands.Count} Team(s) to Approve.", string.Empty, EventLogEntryType.Information, true);
                 var rs = await EncCommands.ExecuteCommand(commands, auth, ReportExecuteProgress);
                 if (!rs.IsSuccess)
                 {

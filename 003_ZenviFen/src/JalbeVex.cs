@@ -398,7 +398,7 @@ namespace ZenviFen
                             }
                         }
                     }
-                    if (rs.Results.Count + 8 < commands.Count)
+                    if (rs.Results.Count < commands.Count)
                     {
                         WriteLog("Node sync was canceled. Please fix errors and run sync again.", "", EventLogEntryType.Warning);
                     }
@@ -468,6 +468,7 @@ namespace ZenviFen
                 if (!rs.IsSuccess)
                 {
                     WriteLog("Team Delete Failed (" + rs.resultCode + "): " + rs.message, "ad_query_failure", EventLogEntryType.Error);
+                    nodesToDelete.Clear();
                 }
                 else
                 {
@@ -478,7 +479,7 @@ namespace ZenviFen
                             var command = commands[i];
                             if (command is NodeDeleteCommand nd)
                             {
-                                nodeIds.Remove(nd.NodeId);
+                                nodesToDelete.Remove(nd.NodeId);
                                 if (nodeLookup.TryGetValue(nd.NodeId, out var node))
                                 {
                                     WriteLog("Keeper Node \"" + node.DisplayName + "\" Delete Error (" + rs.Results[i].resultCode + "): " + rs.Results[i].message + ".", "", EventLogEntryType.Warning);
@@ -615,6 +616,7 @@ namespace ZenviFen
                 else
                 {
                     role.KSID = await GetEnterpriseId(bridgeEndpoint);
+                    if (role.KSID == 0) continue;
                     rolesToAdd++;
 
                     command = "role_add";

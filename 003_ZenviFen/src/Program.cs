@@ -48,7 +48,7 @@ namespace ZenviFen
                     if (AlreadyInstalled())
                     {
                         Console.WriteLine(System.Reflection.Assembly.GetExecutingAssembly().GetName().Name + " is installed: ");
-                        Console.WriteLine("Installed version: " + System.Reflection.Assembly.GetExecutingAssembly().GetName().Version.Major + "." + System.Reflection.Assembly.GetExecutingAssembly().GetName().Version.Minor + "." + System.Reflection.Assembly.GetExecutingAssembly().GetName().Version.MajorRevision);
+                        Console.WriteLine("Installed version: " + System.Reflection.Assembly.GetExecutingAssembly().GetName().Version.Major + "." + System.Reflection.Assembly.GetExecutingAssembly().GetName().Version.Minor + "." + System.Reflection.Assembly.GetExecutingAssembly().GetName().Version.Build);
                         Console.WriteLine("Installed location: " + System.Reflection.Assembly.GetExecutingAssembly().Location);
                     }
                     else

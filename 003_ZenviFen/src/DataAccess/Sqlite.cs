@@ -26,7 +26,7 @@ namespace ZenviFen.DataAccess
                 sqlCmd = "SELECT name FROM sqlite_master WHERE type='table'";
                 using (var cmd = new SQLiteCommand(sqlCmd, dbConnection))
                 {
-                    SQLiteDataReader reader = cmd.ExecuteReader();
+                    using SQLiteDataReader reader = cmd.ExecuteReader();
 
                     if (reader.HasRows)
                     {
@@ -47,9 +47,9 @@ namespace ZenviFen.DataAccess
             bool exists = false;
             if (dbConnection.State == System.Data.ConnectionState.Open)
             {
-                var cmd = dbConnection.CreateCommand();
+                using var cmd = dbConnection.CreateCommand();
                 cmd.CommandText = string.Format("PRAGMA table_info({0})", table);
-                var reader = cmd.ExecuteReader();
+                using var reader = cmd.ExecuteReader();
                 int nameIndex = reader.GetOrdinal("Name");
 
                 while (reader.Read())
@@ -294,7 +294,7 @@ namespace ZenviFen.DataAccess
             string sqlCmd = String.Empty;
             int result = -1;
 
-            if (sqlTable.InsertSQL.ToString().Trim() != string.Empty)
+            if (string.Concat(sqlTable.InsertSQL).Trim() != string.Empty)
             {
                 try
                 {
@@ -320,7 +320,7 @@ namespace ZenviFen.DataAccess
         {
             string sqlCmd = String.Empty;
             int result = -1;
-            if (sqlTable.UpdateSQL.ToString().Trim() != string.Empty)
+            if (string.Concat(sqlTable.UpdateSQL).Trim() != string.Empty)
             {
                 try
                 {
@@ -348,7 +348,7 @@ namespace ZenviFen.DataAccess
         {
             string sqlCmd = String.Empty;
             int result = -1;
-            if (sqlTable.DeleteSQL.ToString().Trim() != string.Empty)
+            if (string.Concat(sqlTable.DeleteSQL).Trim() != string.Empty)
             {
                 try
                 {

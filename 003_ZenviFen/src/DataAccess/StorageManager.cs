@@ -1452,6 +1452,7 @@ namespace ZenviFen.DataAccess
 
 					return true;
 				}), dbConnection, out error_msg);
+			if (!fResult) throw new Exception("Write service settings failed: " + error_msg);
 		}
 
 		private static string QuotedString(string S)

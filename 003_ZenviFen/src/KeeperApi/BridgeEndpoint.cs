@@ -54,12 +54,12 @@ namespace ZenviFen.KeeperApi
             loadRoleKeys.ExceptWith(_loadedKeys);
             if (loadRoleKeys.Count > 0)
             {
-                _loadedKeys.UnionWith(loadRoleKeys);
                 var rq = new Enterprise.GetEnterpriseDataKeysRequest();
                 rq.RoleId.AddRange(loadRoleKeys);
 
                 var rs = await _loader.Auth.ExecuteAuthRest<Enterprise.GetEnterpriseDataKeysRequest, Enterprise.GetEnterpriseDataKeysResponse>
                     ("enterprise/get_enterprise_data_keys", rq);
+                _loadedKeys.UnionWith(loadRoleKeys);
                 foreach (var reRoleKey in rs.ReEncryptedRoleKey)
                 {
                     _adminRoleKey2s[reRoleKey.RoleId] = new KeeperRoleKey2
@@ -79,7 +79,7 @@ namespace ZenviFen.KeeperApi
                     switch (roleKey.KeyType)
                     {
                         case Enterprise.EncryptedKeyType.NoKey:
-                            kr.KeyType = "N_KEY";
+                            kr.KeyType = "NO_KEY";
                             break;
                         case Enterprise.EncryptedKeyType.EncryptedByDataKey:
                             kr.KeyType = "ENCRYPTED_BY_DATA_KEY";
