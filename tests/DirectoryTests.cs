@@ -101,11 +101,24 @@ namespace Tests
             var teams = settings.LDAPTeamQuery(nodes);
             Assert.Equal(new[] { "Engineers", "Evdavan Admins", "Sales Team" }, teams.ResultList.Cast<KSTeam>().Select(x => x.Name).OrderBy(x => x));
 
-            var users = settings.LDAPUserQuery(nodes, roles.ResultList.Cast<KSRole>(), teams.ResultList.Cast<KSTeam>());
+            // An account past its shadowExpire day is disabled.
+            const string alice = "dn: uid=alice,ou=Sales,ou=Corp,dc=example,dc=com\nchangetype: modify\n";
+            Ldap("ldapmodify", alice + "add: objectClass\nobjectClass: shadowAccount\n-\nadd: shadowExpire\nshadowExpire: 1\n");
+            ADQueryResult users;
+            try
+            {
+                users = settings.LDAPUserQuery(nodes, roles.ResultList.Cast<KSRole>(), teams.ResultList.Cast<KSTeam>());
+            }
+            finally
+            {
+                Ldap("ldapmodify", alice + "delete: shadowExpire\n-\ndelete: objectClass\nobjectClass: shadowAccount\n");
+            }
             Assert.True(users.Success, users.Message);
             var list = users.ResultList.Cast<KSUser>().ToList();
             Assert.Equal(new[] { "alice@example.com", "bob@example.com", "carol@example.com", "dave@example.com" }, list.Select(x => x.Email).OrderBy(x => x));
             Assert.True(list.Single(x => x.Email == "carol@example.com").IsDisabled);
+            Assert.True(list.Single(x => x.Email == "alice@example.com").IsDisabled);
+            Assert.False(list.Single(x => x.Email == "bob@example.com").IsDisabled);
             var schema = settings.GetSchemaAttributes("user").ToList();
             Assert.Contains("employeeNumber", schema);
             Assert.Contains("sn", schema);

@@ -36,6 +36,16 @@ namespace Tests
         }
 
         [Fact]
+        public void SettingsThatDifferInTheServiceAddressAreNotEqual()
+        {
+            var saved = new ServiceSettings { ServiceIPAddress = "10.0.0.1" };
+            var edited = new ServiceSettings(saved);
+            Assert.True(saved.Equals(edited));
+            edited.ServiceIPAddress = "10.0.0.2";
+            Assert.False(saved.Equals(edited));
+        }
+
+        [Fact]
         public void ProxyAuthenticationMethodsAreParsedFromTheHeader()
         {
             Assert.Equal(new[] { "Digest", "Basic" }, Settings.ParseProxyAuthentication("Digest,Basic realm=\"x\""));

@@ -29,7 +29,7 @@ namespace BrivaLin
         {
             get
             {
-                return DateTimeStamp.ToShortDateString()
+                return DateTimeStamp.ToLocalTime().ToShortDateString()
                     + " "
                     + DateTimeStamp.ToLocalTime().ToLongTimeString();
             }

@@ -194,6 +194,7 @@ namespace BrivaLin
                 this.UseGC.Equals(other.UseGC) &&
                 ((IEnumerable<KSDomain>)this.Domains).SequenceEqual(other.Domains) &&
                 ((IEnumerable<LdapAttribute>)this.ADAttributes).SequenceEqual(other.ADAttributes) &&
+                this.ServiceIPAddress.Equals(other.ServiceIPAddress) &&
                 this.LocalIPAddress.Equals(other.LocalIPAddress)
                 ;
         }

@@ -19,9 +19,9 @@ namespace BrivaLin.Data
     internal interface IAdsLargeInteger
     {
         /// <summary>
-        /// The 64-bit value arrives as two separate halves.
+        /// The 64-bit value arrives as two separate 32-bit halves.
         /// </summary>
-        long HighPart { [SuppressUnmanagedCodeSecurity] get; [SuppressUnmanagedCodeSecurity] set; }
-        long LowPart { [SuppressUnmanagedCodeSecurity] get; [SuppressUnmanagedCodeSecurity] set; }
+        int HighPart { [SuppressUnmanagedCodeSecurity] get; [SuppressUnmanagedCodeSecurity] set; }
+        int LowPart { [SuppressUnmanagedCodeSecurity] get; [SuppressUnmanagedCodeSecurity] set; }
     }
 }

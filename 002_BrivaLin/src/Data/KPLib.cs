@@ -95,7 +95,7 @@ namespace BrivaLin.Data
                                 }
                                 else
                                 {
-                                    DateTime datetime = DateTime.FromFileTime((ints.HighPart << 32) + ints.LowPart);
+                                    DateTime datetime = DateTime.FromFileTime(((long)ints.HighPart << 32) + (uint)ints.LowPart);
                                     attrList.Add(new LdapAttribute { Attribute = atrName as string, Value = datetime.ToString() });
                                 }
                             }

@@ -188,12 +188,12 @@ namespace BrivaLin.Data
                 {
                     var domain = System.DirectoryServices.ActiveDirectory.Domain.GetDomain(
                                 new DirectoryContext(DirectoryContextType.Domain, settings.LDAPUser, settings.LDAPPass));
-                    var forestRoot = domain.Forest.RootDomain.GetDirectoryEntry();
+                    using var forestRoot = domain.Forest.RootDomain.GetDirectoryEntry();
 
                     foreach (System.DirectoryServices.ActiveDirectory.Domain d in domain.Forest.Domains) {
                         try
                         {
-                            var de = d.GetDirectoryEntry();
+                            using var de = d.GetDirectoryEntry();
 
                             var x = new AdDomain
                             {
@@ -572,7 +572,7 @@ namespace BrivaLin.Data
                                 }
 
                                 if (!string.IsNullOrEmpty(entity.ADGUID)) {
-                                    if (settings.UseGC && !settings.ExportForest && string.Compare(currentSuffix, domain.DomainName, StringComparison.OrdinalIgnoreCase) == 0) {
+                                    if (settings.UseGC && !settings.ExportForest && string.Compare(currentSuffix, domain.DNPath, StringComparison.OrdinalIgnoreCase) == 0) {
                                         if (!entity.DNPath.EndsWith(currentSuffix, StringComparison.InvariantCultureIgnoreCase)) {
                                             continue;
                                         }
@@ -772,11 +772,14 @@ namespace BrivaLin.Data
                         else if (string.Compare(attrName, "accountExpires", StringComparison.OrdinalIgnoreCase) == 0) {
                             if (attr[0] is IAdsLargeInteger largeInteger) {
                                 if (largeInteger.HighPart > 0) {
-                                    var fileTime = (((long)largeInteger.HighPart) << 32) + largeInteger.LowPart;
+                                    var fileTime = (((long)largeInteger.HighPart) << 32) + (uint)largeInteger.LowPart;
                                     if (fileTime < Int64.MaxValue) {
                                         user.AccountExpires = DateTime.FromFileTime(fileTime);
                                     }
                                 }
+                            }
+                            else if (long.TryParse(attr[0].ToString(), out var expires) && expires > 0 && expires < Int64.MaxValue) {
+                                user.AccountExpires = DateTime.FromFileTime(expires);
                             }
                         }
                         else if (string.Compare(attrName, "pwdAccountLockedTime", true) == 0) {
@@ -786,7 +789,7 @@ namespace BrivaLin.Data
                         }
                         else if (string.Compare(attrName, "shadowExpire", true) == 0) {
                             var value = attr[0];
-                            if (value is int i) {
+                            if (int.TryParse(value.ToString(), out var i) && i > 0) {
                                 var t = (long)i;
                                 t *= 86400L;
                                 user.AccountExpires = KeeperSecurity.Utils.DateTimeOffsetExtensions.FromUnixTimeMilliseconds(t * 1000L).DateTime;
