@@ -35,6 +35,8 @@ namespace GarleRio
                     {
                         System.Windows.Input.Mouse.OverrideCursor = System.Windows.Input.Cursors.ScrollAll;
                         this.DragMove();
+                        // DragMove takes the button release, so no MouseUp follows the drag.
+                        System.Windows.Input.Mouse.OverrideCursor = null;
                     }
                 }
             };

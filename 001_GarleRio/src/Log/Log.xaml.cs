@@ -1,6 +1,6 @@
 /*
  * Code-behind for the log window. Pressing the left button drags the window under a move cursor,
- * releasing restores the cursor, and two buttons minimize or close the window.
+ * the end of the drag restores the cursor, and two buttons minimize or close the window.
  */
 using System.Windows;
 using System.Windows.Input;
@@ -25,10 +25,12 @@ namespace GarleRio.Log
                     var x = point.X;
                     var y = point.Y;
 
-                    // OverrideCursor applies to the whole application, not only this window; the
-                    // MouseUp handler resets it. DragMove runs until the button is released.
+                    // OverrideCursor applies to the whole application, not only this window.
+                    // DragMove runs until the button is released and takes that release, so no
+                    // MouseUp follows: the cursor is reset here.
                     Mouse.OverrideCursor = Cursors.ScrollAll;
                     DragMove();
+                    Mouse.OverrideCursor = null;
                 }
             };
 

@@ -45,14 +45,21 @@ namespace GarleRio.Login
             };
             Task.Run(async () =>
             {
-                if (await AuthFlow.DetectProxy(
-                    (proxy, methods) =>
-                    {
-                        StepData = new GetProxyCredentialsStep(proxy, methods);
-                        
-                    }))
+                try
                 {
-                    AuthFlow.Cancel();
+                    if (await AuthFlow.DetectProxy(
+                        (proxy, methods) =>
+                        {
+                            StepData = new GetProxyCredentialsStep(proxy, methods);
+
+                        }))
+                    {
+                        AuthFlow.Cancel();
+                    }
+                }
+                catch (Exception e)
+                {
+                    ErrorText = e.Message;
                 }
 
                 OnPropertyChanged("ErrorText");

@@ -130,8 +130,9 @@ namespace GarleRio.Login
                     {
                     }
                 }
-                catch (Exception)
+                catch (Exception e)
                 {
+                    Container.Resolve<IMessageBoxService>().ShowInfo(new ResultMessage { MsgData = e.Message, MsgType = BrivaLin.Data.KPLib.kpMessageType.MT_ERROR }, MessageBoxButtons.OK);
                 }
             }
         }
@@ -149,11 +150,12 @@ namespace GarleRio.Login
                     _tokenSource.Cancel();
             }
 
-            _tokenSource = new CancellationTokenSource();
+            var tokenSource = new CancellationTokenSource();
+            _tokenSource = tokenSource;
 
             Task.Run(async () =>
             {
-                await _serviceEndpoint.WaitForServiceConnection(_tokenSource.Token);
+                await _serviceEndpoint.WaitForServiceConnection(tokenSource.Token);
                 if (_serviceEndpoint.IsConnected)
                 {
                     // Service signalled readiness
@@ -161,7 +163,7 @@ namespace GarleRio.Login
                     await _serviceEndpoint.ExchangeSessionKey();
                 }
 
-                _tokenSource = null;
+                Interlocked.CompareExchange(ref _tokenSource, null, tokenSource);
             });
         }
 

@@ -26,14 +26,15 @@ namespace GarleRio.Service
             {
                 _tokenSource.Cancel();
             }
-            _tokenSource = new CancellationTokenSource();
+            var tokenSource = new CancellationTokenSource();
+            _tokenSource = tokenSource;
 
             var endpoint = this.Container.Resolve<ServiceEndpoint>();
             endpoint.Reset();
 
             try
             {
-                await endpoint.WaitForServiceConnection(_tokenSource.Token);
+                await endpoint.WaitForServiceConnection(tokenSource.Token);
             }
             catch (TaskCanceledException)
             {
@@ -41,8 +42,9 @@ namespace GarleRio.Service
             }
             finally
             {
-                _tokenSource.Dispose();
-                _tokenSource = null;
+                // A later Reconnect may have put its own source in the field already.
+                Interlocked.CompareExchange(ref _tokenSource, null, tokenSource);
+                tokenSource.Dispose();
             }
 
             await Application.Current.Dispatcher.BeginInvoke(new System.Action(() =>

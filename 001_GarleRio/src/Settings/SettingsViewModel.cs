@@ -729,19 +729,20 @@ namespace GarleRio.Settings
                 return;
             }
 
-            Notification toRemove = null;
-            switch (notification.Type)
-            {
-                case NotificationTypes.UpgradeAvailable:
-                case NotificationTypes.PotentialTeamImport:
-                case NotificationTypes.NewUserImport:
-                    toRemove = this.Notifications.Where(n => n.Type == notification.Type).FirstOrDefault();
-                    break;
-            }
-
             Application.Current.Dispatcher.BeginInvoke(
             new Action(() =>
             {
+                // The collection is read and changed on the UI thread alone.
+                Notification toRemove = null;
+                switch (notification.Type)
+                {
+                    case NotificationTypes.UpgradeAvailable:
+                    case NotificationTypes.PotentialTeamImport:
+                    case NotificationTypes.NewUserImport:
+                        toRemove = this.Notifications.Where(n => n.Type == notification.Type).FirstOrDefault();
+                        break;
+                }
+
                 if (toRemove != null)
                 {
                     this.Notifications.Remove(toRemove);

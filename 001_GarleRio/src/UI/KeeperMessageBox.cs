@@ -84,13 +84,13 @@ namespace GarleRio.UI
         /// <returns></returns>
         public string DisplaySaveDialog(string title, string filter, string filename)
         {
-            // Returns null when the user cancels; the dialog always starts with the name
-            // NorraRaLog, a CSV filter and a fixed title.
+            // Returns null when the user cancels; the dialog starts with the given name, filter
+            // and title.
             string fileName = null;
             SaveFileDialog saveFileDialog = new SaveFileDialog();
-            saveFileDialog.FileName = "NorraRaLog";
-            saveFileDialog.Filter = "CSV file|*.csv";
-            saveFileDialog.Title = "Save Log to File";
+            saveFileDialog.FileName = filename;
+            saveFileDialog.Filter = filter;
+            saveFileDialog.Title = title;
             if (saveFileDialog.ShowDialog() == true)
                 fileName = saveFileDialog.FileName;
 

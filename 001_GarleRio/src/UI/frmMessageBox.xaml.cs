@@ -47,7 +47,7 @@ namespace GarleRio.UI
 
         /// <summary>
         /// Translates Messages from result.
-        /// Depending on the buttons OK, YesNoCancel or OKCancel the matching button is set to IsCancel = True.
+        /// Depending on the buttons OK, YesNoCancel, OKCancel or AbortRetryIgnore the matching button is set to IsCancel = True.
         /// </summary>
         /// <param name="resMessage"></param>
         /// <param name="boxButtons"></param>
@@ -73,6 +73,10 @@ namespace GarleRio.UI
                 case MessageBoxButtons.YesNoCancel:
                     // In this layout the CANCEL label is on button3.
                     button3.IsCancel = true;
+                    break;
+                case MessageBoxButtons.AbortRetryIgnore:
+                    // The only button shown is CANCEL, on button1.
+                    button1.IsCancel = true;
                     break;
             }
 
@@ -192,12 +196,11 @@ namespace GarleRio.UI
                     button3.Content = translation["CANCEL"].ToString();
                     break;
                 case MessageBoxButtons.AbortRetryIgnore:
-                    // This set shows no buttons, and the window is made 25 units shorter; dr then
-                    // stays None.
-                    button1.Visibility = Visibility.Hidden;
+                    // MessageBoxResult has no Abort, Retry or Ignore, so this set shows one CANCEL
+                    // button, or the modal box could not be closed.
                     button2.Visibility = Visibility.Hidden;
                     button3.Visibility = Visibility.Hidden;
-                    this.Height -= 25;
+                    button1.Content = translation["CANCEL"].ToString();
                     break;
                 default:
                     break;
