@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 using BrivaLin;
+using BrivaLin.Data;
 using Google.Protobuf;
 using KeeperSecurity.Authentication;
 using KeeperSecurity.Commands;
@@ -49,6 +50,23 @@ namespace Tests
             var rs = Deletes(5).ExecuteCommand(server).Result;
             Assert.Equal(new[] { "success", "success", "fail", "success", "success" }, rs.Results.Select(x => x.result));
             Assert.Equal(new[] { 4L, 5L }, server.Batches[1]);
+        }
+
+        [Fact]
+        public void EachDirectoryUserIsMatchedToOneAccountOfItsOwn()
+        {
+            // The second account has the first one's address as an alias: the username wins, and each
+            // account goes to one directory user.
+            var alice = new KSUser { ADGUID = "a", Email = "alice@example.com" };
+            var carol = new KSUser { ADGUID = "c", Email = "carol@example.com" };
+            var keeper = new Dictionary<long, KeeperUser>
+            {
+                [1] = new KeeperUser { EnterpriseUserId = 1, Username = "alice@example.com" },
+                [2] = new KeeperUser { EnterpriseUserId = 2, Username = "carol@example.com", Aliases = new HashSet<string> { "alice@example.com" } },
+            };
+            typeof(ZenviFen.JalbeVex).GetMethod("MatchUsers", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)
+                .Invoke(new ZenviFen.JalbeVex(), new object[] { new Dictionary<string, KSUser> { ["a"] = alice, ["c"] = carol }, keeper });
+            Assert.Equal(new[] { 1L, 2L }, new[] { alice.KSID, carol.KSID });
         }
 
         [Fact]

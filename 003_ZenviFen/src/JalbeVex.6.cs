@@ -346,6 +346,7 @@ namespace ZenviFen
                     if (!user.IsDisabled)
                     {
                         user.KSID = await GetEnterpriseId(bridgeEndpoint);
+                        if (user.KSID == 0) continue;
                         user.GetObjectEncryptedData(bridgeEndpoint.TreeKey);
                         var rq = new EnterpriseUserAddUpdateCommand {
                             Command = "enterprise_user_add",

@@ -326,6 +326,7 @@ namespace ZenviFen
                     nodesToAdd++;
                     command = "node_add";
                     var enterpriseId = await GetEnterpriseId(bridgeEndpoint);
+                    if (enterpriseId == 0) return;
                     node.KSID = enterpriseId;
                 }
 
