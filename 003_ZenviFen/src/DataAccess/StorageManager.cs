@@ -355,21 +355,25 @@ namespace ZenviFen.DataAccess
 		private static T ConnectAndPerformDatabaseAction<T>(Func<T> dbAction, SQLiteConnection dbConnection, out string errorMsg)
 		{
 			errorMsg = "";
-			var wasOpen = dbConnection.State == System.Data.ConnectionState.Open;
+			// The service's threads share one connection: one closing it would end another's action.
+			lock (dbConnection)
+			{
+				var wasOpen = dbConnection.State == System.Data.ConnectionState.Open;
 
-			try
-			{
-				if(!wasOpen) dbConnection.Open();
+				try
+				{
+					if(!wasOpen) dbConnection.Open();
 
-				return dbAction();
-			}
-			catch (Exception E)
-			{
-				errorMsg = E.Message;
-			}
-			finally
-			{
-				if (!wasOpen) dbConnection.Close();
+					return dbAction();
+				}
+				catch (Exception E)
+				{
+					errorMsg = E.Message;
+				}
+				finally
+				{
+					if (!wasOpen) dbConnection.Close();
+				}
 			}
 
 			return default(T);
