@@ -65,7 +65,7 @@ namespace ZenviFen
         }
         static bool AlreadyInstalled()
         {
-            return ServiceController.GetServices().FirstOrDefault(s => s.ServiceName == Assembly.GetExecutingAssembly().GetName().Name) == null ? false : true;
+            return ServiceController.GetServices().FirstOrDefault(s => s.ServiceName == Assembly.GetExecutingAssembly().GetName().Name) != null;
         }
     }
 }
