@@ -34,7 +34,7 @@ namespace ZenviFen
 
             Settings.EnsureDataFolderExists();
             var dbName = Path.Combine(Settings.BridgeDataFolder, DatabaseFileName);
-            var settingsReset = Path.Combine(Settings.BridgeDataFolder, "settings.reset");
+            var settingsReset = Path.Combine(Settings.BridgeDataFolder, Settings.ResetSettingsFileName);
 
             if (File.Exists(settingsReset))
             {
