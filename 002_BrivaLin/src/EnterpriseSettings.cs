@@ -95,7 +95,7 @@ namespace BrivaLin
         {
             get
             {
-                return this.Domains != null ? ((IEnumerable<IDomainSettings>)this.Domains) : Enumerable.Empty<IDomainSettings>();
+                return this.Domains != null ? this.Domains : Enumerable.Empty<IDomainSettings>();
             }
         }
 

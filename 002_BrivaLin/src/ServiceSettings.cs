@@ -192,8 +192,8 @@ namespace BrivaLin
                 this.AdminGroup.Equals(other.AdminGroup) &&
                 this.ExportForest.Equals(other.ExportForest) &&
                 this.UseGC.Equals(other.UseGC) &&
-                ((IEnumerable<KSDomain>)this.Domains).SequenceEqual(other.Domains) &&
-                ((IEnumerable<LdapAttribute>)this.ADAttributes).SequenceEqual(other.ADAttributes) &&
+                this.Domains.SequenceEqual(other.Domains) &&
+                this.ADAttributes.SequenceEqual(other.ADAttributes) &&
                 this.ServiceIPAddress.Equals(other.ServiceIPAddress) &&
                 this.LocalIPAddress.Equals(other.LocalIPAddress)
                 ;

@@ -530,8 +530,7 @@ namespace BrivaLin.Data
         {
             // The program's own file version: under mono-service the process's main module is mono itself.
             string[] ver = FileVersionInfo.GetVersionInfo(System.Reflection.Assembly.GetEntryAssembly().Location).FileVersion.Split(".".ToCharArray());
-            var version = $"{ver[0]}.{ver[1]}.{ver[2]}";
-            return version;
+            return $"{ver[0]}.{ver[1]}.{ver[2]}";
         }
 
         public static ResultObject UpgradeCheck()

@@ -790,9 +790,7 @@ namespace BrivaLin.Data
                         else if (string.Compare(attrName, "shadowExpire", true) == 0) {
                             var value = attr[0];
                             if (int.TryParse(value.ToString(), out var i) && i > 0) {
-                                var t = (long)i;
-                                t *= 86400L;
-                                user.AccountExpires = KeeperSecurity.Utils.DateTimeOffsetExtensions.FromUnixTimeMilliseconds(t * 1000L).DateTime;
+                                user.AccountExpires = KeeperSecurity.Utils.DateTimeOffsetExtensions.FromUnixTimeMilliseconds(i * 86400L * 1000L).DateTime;
                             }
                         }
                         else if (attrName.Equals("uid", StringComparison.InvariantCultureIgnoreCase)) {
