@@ -521,7 +521,7 @@ namespace BrivaLin.Data
         /// </summary>
         /// <param name="S"></param>
         /// <returns></returns>
-        public static string RemoveContolsChars(string S)
+        public static string RemoveControlChars(string S)
         {
             return new string(S.Where(c => !char.IsControl(c)).ToArray());
         }

@@ -481,7 +481,7 @@ namespace BrivaLin.Data
                     continue;
                 }
 
-                filter = filter.RemoveContolsChars().Trim();
+                filter = filter.RemoveControlChars().Trim();
                 if (string.IsNullOrEmpty(filter)) {
                     continue;
                 }
@@ -1209,7 +1209,7 @@ namespace BrivaLin.Data
             return result;
         }
 
-        private static string RemoveContolsChars(this string S)
+        private static string RemoveControlChars(this string S)
         {
             return new string(S.Where(c => !char.IsControl(c)).ToArray());
         }
