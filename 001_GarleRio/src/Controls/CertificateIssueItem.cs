@@ -7,7 +7,7 @@ namespace GarleRio.Controls
         public int Level { get; set; }
         public string Description { get; set; }
 
-        public static readonly IEnumerable<CertificateIssueItem> SertificateIssuesToIgnore = new[]
+        public static readonly IEnumerable<CertificateIssueItem> CertificateIssuesToIgnore = new[]
         {
             new CertificateIssueItem {Level = 0, Description = "None"},
             new CertificateIssueItem {Level = 10, Description = "Certificate Revocation List"},

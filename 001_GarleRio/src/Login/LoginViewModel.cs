@@ -94,7 +94,7 @@ namespace GarleRio.Login
 
         public string Password { get; set; }
 
-        public System.Collections.Generic.IEnumerable<CertificateIssueItem> CertificateIssueToSuppress => CertificateIssueItem.SertificateIssuesToIgnore;
+        public System.Collections.Generic.IEnumerable<CertificateIssueItem> CertificateIssueToSuppress => CertificateIssueItem.CertificateIssuesToIgnore;
 
         public int CertificateIssueLevel
         {

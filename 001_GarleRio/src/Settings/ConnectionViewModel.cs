@@ -95,7 +95,7 @@ namespace GarleRio.Settings
             }
         }
 
-        public IEnumerable<CertificateIssueItem> CertificateIssueToSuppress => CertificateIssueItem.SertificateIssuesToIgnore;
+        public IEnumerable<CertificateIssueItem> CertificateIssueToSuppress => CertificateIssueItem.CertificateIssuesToIgnore;
 
 
         public bool CertificateLevelVisible => _settingsVm.ClientSettings.LDAPSSL && _settingsVm.ClientSettings.IsOpenLDAP;
