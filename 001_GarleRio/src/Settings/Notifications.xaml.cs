@@ -1,6 +1,6 @@
 /*
  * Code-behind for the notifications screen. It only loads the XAML, whose root is named
- * Nofifications.
+ * NotificationsScreen.
  */
 using System.Windows;
 using System.Windows.Controls;
