@@ -53,9 +53,9 @@ namespace GarleRio.Settings
             };
             MenuActions = new ObservableCollection<MenuItem>
             {
-                new MenuItem {IconKey = "log-icon", Text = "Bridge Log", Id = 101},
-                new MenuItem {IconKey = "admin-icon", Text = "Admin Console", Id = 102},
-                new MenuItem {IconKey = "help-icon", Text = "User Guide", Id = 103},
+                new MenuItem {IconKey = "log-icon", Text = "Bridge Log", Id = MenuItem.BridgeLogAction},
+                new MenuItem {IconKey = "admin-icon", Text = "Admin Console", Id = MenuItem.AdminConsoleAction},
+                new MenuItem {IconKey = "help-icon", Text = "User Guide", Id = MenuItem.UserGuideAction},
             };
 
             var asmVer = GetType().Assembly.GetName().Version;
@@ -180,14 +180,14 @@ namespace GarleRio.Settings
                 _selectedActionIndex = value;
                 switch (MenuActions[_selectedActionIndex].Id)
                 {
-                    case 101:
+                    case MenuItem.BridgeLogAction:
                         var navigatorService = Container.Resolve<INavigatorService>();
                         navigatorService.DisplayLogWindow();
                         break;
-                    case 102:
+                    case MenuItem.AdminConsoleAction:
                         this.OpenUrl(ApiSites.Instance.GetAdminConsoleUrl(Bridge?.KeeperHost ?? ApiSites.Instance.DefaultHost).ToString());
                         break;
-                    case 103:
+                    case MenuItem.UserGuideAction:
                         this.OpenUrl("https://docs.vendor.example/directory-sync/");
                         break;
                 }
