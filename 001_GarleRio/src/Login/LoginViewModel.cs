@@ -123,7 +123,7 @@ namespace GarleRio.Login
             if (string.Compare(ResetConfirmation, "yes", StringComparison.InvariantCultureIgnoreCase) == 0)
             {
                 ResetConfirmation = "";
-                var resetFile = Path.Combine(BrivaLin.Settings.BridgeDataFolder, "settings.reset");
+                var resetFile = Path.Combine(BrivaLin.Settings.BridgeDataFolder, BrivaLin.Settings.ResetSettingsFileName);
                 try
                 {
                     using (File.Create(resetFile))
