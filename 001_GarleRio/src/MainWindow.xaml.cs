@@ -150,10 +150,10 @@ namespace GarleRio
             if (element != null)
             {
                 mainFrame.Content = element;
-                var resable = resizable ?? true;
-                ResizeMode = resable ? ResizeMode.CanResize : ResizeMode.NoResize;
+                var canResize = resizable ?? true;
+                ResizeMode = canResize ? ResizeMode.CanResize : ResizeMode.NoResize;
                 // A fixed-size screen sizes the window to its content.
-                SizeToContent = resable ? SizeToContent.Manual : SizeToContent.WidthAndHeight;
+                SizeToContent = canResize ? SizeToContent.Manual : SizeToContent.WidthAndHeight;
                 if (element is Settings.Settings)
                 {
                     // Top - Left - Width - Height
