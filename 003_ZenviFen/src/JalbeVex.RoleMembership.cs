@@ -123,9 +123,9 @@ namespace ZenviFen
             var currentMembership = new List<RoleMembership>();
             if (membership != null)
             {
-                foreach (var kru in membership.Where(x => keeperUserLookup.ContainsKey(x.EnterpriseUserId) && keeperRoleLookup.ContainsKey(x.RoleId)))
+                foreach (var roleUser in membership.Where(x => keeperUserLookup.ContainsKey(x.EnterpriseUserId) && keeperRoleLookup.ContainsKey(x.RoleId)))
                 {
-                    currentMembership.Add(new RoleMembership(kru.RoleId, kru.EnterpriseUserId));
+                    currentMembership.Add(new RoleMembership(roleUser.RoleId, roleUser.EnterpriseUserId));
                 }
             }
 

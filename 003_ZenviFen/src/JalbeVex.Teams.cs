@@ -138,8 +138,8 @@ namespace ZenviFen
         {
             _brgSettings = new BridgeSettings();
             string error;
-            var strbBridge = StorageManager.DeleteBridge(DbConnection, out error);
-            if (strbBridge)
+            var deleted = StorageManager.DeleteBridge(DbConnection, out error);
+            if (deleted)
             {
                 KEEPEROFFLINE = true;
                 SendStatus();
@@ -298,7 +298,7 @@ namespace ZenviFen
 
             var candidateTeams = new Queue<Tuple<string, bool>>(assignableTeams);
 
-            foreach (var sdt in unassignedTeams)
+            foreach (var adTeam in unassignedTeams)
             {
                 while (candidateTeams.Count > 0)
                 {
@@ -309,8 +309,8 @@ namespace ZenviFen
                         {
                             if (keeperQueuedTeams.ContainsKey(candidate.Item1))
                             {
-                                sdt.TeamID = candidate.Item1;
-                                sdt.Queued = true;
+                                adTeam.TeamID = candidate.Item1;
+                                adTeam.Queued = true;
                                 matchedTeams.Add(candidate.Item1);
                                 break;
                             }

@@ -154,9 +154,9 @@ namespace ZenviFen
 			{
 				if (rs.Results[i].IsSuccess) continue;
 				var cmd = commands[i];
-				if (cmd is EnterpriseUserCommand cten && keeperUsers.TryGetValue(cten.EnterpriseUserId, out var user))
+				if (cmd is EnterpriseUserCommand userCommand && keeperUsers.TryGetValue(userCommand.EnterpriseUserId, out var user))
 				{
-					lockedUsers.Remove(cten.EnterpriseUserId);
+					lockedUsers.Remove(userCommand.EnterpriseUserId);
 					WriteLog("Keeper User \"" + user.Username + "\" Lock Error (" + rs.Results[i].resultCode + "): " + rs.Results[i].message + ".", "", EventLogEntryType.Warning);
 				}
 			}
@@ -212,14 +212,14 @@ namespace ZenviFen
                 {
                     if (!string.IsNullOrEmpty(user.LastDevice?.DeviceToken))
                     {
-                        var devc = bConfig.Devices.Get(user.LastDevice.DeviceToken);
-                        var dsc = devc?.ServerInfo.Get(auth.Endpoint.Server);
-                        if (! string.IsNullOrEmpty(dsc?.CloneCode))
+                        var device = bConfig.Devices.Get(user.LastDevice.DeviceToken);
+                        var serverInfo = device?.ServerInfo.Get(auth.Endpoint.Server);
+                        if (! string.IsNullOrEmpty(serverInfo?.CloneCode))
                         {
                             var serverId = auth.Endpoint.ServerKeyId;
-                            if (dsc.CloneCode != loginInfo.ResumptionCode)
+                            if (serverInfo.CloneCode != loginInfo.ResumptionCode)
                             {
-                                StorageManager.UpdateResumptionCode(dsc.CloneCode, serverId, DbConnection, out deviceToken);
+                                StorageManager.UpdateResumptionCode(serverInfo.CloneCode, serverId, DbConnection, out deviceToken);
                             }
                         }
                     }
