@@ -1,7 +1,7 @@
 /*
  * Starts the app and acts as its navigator. It builds the main window and a service resolver,
  * registers the endpoint, itself and a message box factory, then shows the login screen. LoggedIn
- * and LoggedOut swap the root screen through MainWindow.SetRoot. isLoggenIn decides how a service
+ * and LoggedOut swap the root screen through MainWindow.SetRoot. isLoggedIn decides how a service
  * shutdown is handled: a reconnect overlay when logged in, otherwise an endpoint reset and a
  * return to login. A faulted channel on the UI thread also returns to login with an information
  * message. Overlays, modal screens and a single log window with a remembered position are handled
@@ -32,7 +32,7 @@ namespace GarleRio
         /// <summary>
         /// Set only by LoggedIn and LoggedOut; read on the UI thread when the service shuts down.
         /// </summary>
-        private bool isLoggenIn;
+        private bool isLoggedIn;
 
         public IServiceResolver Container { get; private set; }
         protected override void OnStartup(StartupEventArgs e)
@@ -73,7 +73,7 @@ namespace GarleRio
             // raised off the UI thread.
             Dispatcher.BeginInvoke((Action)(() =>
             {
-                if (isLoggenIn)
+                if (isLoggedIn)
                 {
                     // The overlay covers the settings screen, which stays loaded underneath while
                     // Reconnect runs.
@@ -131,13 +131,13 @@ namespace GarleRio
 
         public void LoggedIn()
         {
-            isLoggenIn = true;
+            isLoggedIn = true;
             LoadScreen<Settings.Settings, Settings.SettingsViewModel>(true);
         }
 
         public void LoggedOut()
         {
-            isLoggenIn = false;
+            isLoggedIn = false;
             LoadScreen<Login.Login, Login.LoginViewModel>(false);
         }
 
