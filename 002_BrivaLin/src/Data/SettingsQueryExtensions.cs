@@ -459,7 +459,7 @@ namespace BrivaLin.Data
             public Func<KSDomain, string> FilterFunc { get; set; }
             public IEnumerable<string> ExtraProperties { get; set; }
             public Action<T, IDictionary<string, DirectoryAttribute>> ExtraSetter { get; set; }
-            public bool QueryRoolNode { get; set; }
+            public bool QueryRootNode { get; set; }
         }
 
         private static IEnumerable<T> AdEntityQuery<T>(this ServiceSettings settings, EntityQueryParameters<T> parameters) where T : class, IKSEntity, new()
@@ -497,7 +497,7 @@ namespace BrivaLin.Data
 
                     var currentSuffix = settings.ExportForest
                             ? ""
-                            : string.IsNullOrEmpty(domain.TopLevelNode) || parameters.QueryRoolNode
+                            : string.IsNullOrEmpty(domain.TopLevelNode) || parameters.QueryRootNode
                                 ? domain.DNPath
                                 : domain.TopLevelNode;
 
@@ -1124,7 +1124,7 @@ namespace BrivaLin.Data
                             FilterFunc = d => EntityQueryFormatGroup,
                             ExtraProperties = new[] { "cn", "name", "member" },
                             ExtraSetter = SetTeamExtraProperties,
-                            QueryRoolNode = true
+                            QueryRootNode = true
                         })
                         where x.Members.Count > 0 select x;
                     userGroupMap = ExpandMembers(ksUsers.Values, allGroups.ToList());
