@@ -34,7 +34,7 @@ namespace GarleRio.Login
             }
         }
 
-        #region my additions
+        #region Service address panel
 
         private void Settings_Click(object sender, RoutedEventArgs e)
         {
