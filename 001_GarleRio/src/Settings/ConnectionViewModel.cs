@@ -302,7 +302,7 @@ namespace GarleRio.Settings
                 {
                     throw new BridgeMessageException("MSG_086", null);
                 }
-                var treeKey = (byte[])null;
+                byte[] treeKey = null;
                 int emcEId = 0;
 
                 var enterpriseData = new ManagedCompanyData();
