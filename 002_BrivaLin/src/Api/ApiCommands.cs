@@ -42,8 +42,7 @@ namespace BrivaLin.Api
         {
             if (data == null) return null;
             using var stream = new MemoryStream(data);
-            var obj = new DataContractJsonSerializer(typeof(T), JsonSerializationSettings).ReadObject(stream);
-            return (T) obj;
+            return (T) new DataContractJsonSerializer(typeof(T), JsonSerializationSettings).ReadObject(stream);
         }
 
         public static async Task<BridgesResponse> GetAvailableBridges(this IAuthentication auth, string localIp, byte[] treeKey = null)
@@ -53,7 +52,7 @@ namespace BrivaLin.Api
                 var rq = new GetAvailableBridgesCommand();
                 // The "ip" member has EmitDefaultValue off, so leaving it null drops it from the
                 // request entirely.
-                if (!(string.IsNullOrEmpty(localIp))) rq.LocalIP = localIp;
+                if (!string.IsNullOrEmpty(localIp)) rq.LocalIP = localIp;
 
                 var rs = await auth.ExecuteAuthCommand<GetAvailableBridgesCommand, BridgesResponse>(rq);
 
