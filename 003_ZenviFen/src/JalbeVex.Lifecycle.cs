@@ -461,7 +461,7 @@ namespace ZenviFen
 
         private bool AuthorizeADPrinciple()
         {
-            if ((new[] { _svcSettings.LDAPHost, _svcSettings.LDAPUser, _svcSettings.LDAPPass }.Where(string.IsNullOrEmpty)).Any())
+            if (new[] { _svcSettings.LDAPHost, _svcSettings.LDAPUser, _svcSettings.LDAPPass }.Any(string.IsNullOrEmpty))
             {
                
                 ADOFFLINE = true;
