@@ -182,7 +182,7 @@ namespace BrivaLin.Data
 
         public static IEnumerable<IAdDomain> QueryDomains(this ServiceSettings settings)
         {
-            var result1 = new List<IAdDomain>();
+            var result = new List<IAdDomain>();
             if (!settings.IsOpenLDAP) {
                 try
                 {
@@ -210,7 +210,7 @@ namespace BrivaLin.Data
                             }
 
                             System.Diagnostics.Trace.WriteLine($"Domain added. Name: {x.DomainName}, DN: {x.DNPath}");
-                            result1.Add(x);
+                            result.Add(x);
                         }
                         catch (Exception e) {
                             System.Diagnostics.Trace.WriteLine($"Exception: {e.Message}");
@@ -221,8 +221,8 @@ namespace BrivaLin.Data
                 }
             }
 
-            if (result1.Count > 0) {
-                return result1;
+            if (result.Count > 0) {
+                return result;
             }
 
             try {
@@ -271,7 +271,7 @@ namespace BrivaLin.Data
                             }
 
                             x.IsForestRoot = false;
-                            result1.Add(x);
+                            result.Add(x);
                         }
                     }
                 }
@@ -279,7 +279,7 @@ namespace BrivaLin.Data
             catch (Exception) {
             }
 
-            return result1;
+            return result;
         }
 
         public static IEnumerable<string> GetSchemaAttributes(this ServiceSettings settings, string objectType)
@@ -1103,8 +1103,8 @@ namespace BrivaLin.Data
                         // Replace uid=<user> with user DN path
                         var memberDN = entity.Members[i];
                         var m = uidPattern.Match(memberDN);
-                        if (m.Success && uniqueUIDs.TryGetValue(m.Groups[1].Value, out var u1)) {
-                            entity.Members[i] = u1.DNPath;
+                        if (m.Success && uniqueUIDs.TryGetValue(m.Groups[1].Value, out var user)) {
+                            entity.Members[i] = user.DNPath;
                         }
                     }
                 }
