@@ -376,8 +376,7 @@ namespace GarleRio.Settings
                     OnServiceError(status);
                 }
                 catch (Exception) {
-                    var result1 = new ResultMessage() { Msg = "MSG_055", MsgType = KPLib.kpMessageType.Error };
-                    MsgBoxService.ShowInfo(result1, MessageBoxButtons.OK);
+                    MsgBoxService.ShowInfo(new ResultMessage() { Msg = "MSG_055", MsgType = KPLib.kpMessageType.Error }, MessageBoxButtons.OK);
                 }
             }
         }
@@ -442,8 +441,7 @@ namespace GarleRio.Settings
                 }
                 catch
                 {
-                    var result1 = new ResultMessage() { Msg = "MSG_055", MsgType = KPLib.kpMessageType.Error };
-                    MsgBoxService.ShowInfo(result1, MessageBoxButtons.OK);
+                    MsgBoxService.ShowInfo(new ResultMessage() { Msg = "MSG_055", MsgType = KPLib.kpMessageType.Error }, MessageBoxButtons.OK);
                 }
                 finally
                 {
